@@ -1,0 +1,7 @@
+using Fieldmax2DLLServerNET;
+
+using Microsoft.Win32;
+
+namespace CommsLibrary
+{
+}

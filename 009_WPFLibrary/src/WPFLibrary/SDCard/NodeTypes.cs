@@ -1,0 +1,7 @@
+namespace WPFLibrary.SDCard
+{
+    /// <summary>
+    /// Marks an SD card directory entry as a folder or a file.
+    /// </summary>
+    public enum NodeTypes { Folder, File };
+}
