@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Thorlabs.TLBP2.Interop;
+using Thorlabs.BP2;
 using SciChart.Charting.Model.DataSeries;
 using System.Threading;
 

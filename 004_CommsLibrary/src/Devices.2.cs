@@ -34,6 +34,20 @@ namespace CommsLibrary
         PSP2010PSU,
         BlinkStick,
         AOMDevice,
+        GenericDevice,
+        CurrentController,
+        LaserCurrentController,
+        TemperatureController,
+        TemperatureSensor,
+        Autoalignment,
+        TEC5000,
+        TC36PSDriver,
+        ThorlabsPowerMeter,
+        Agilent8703,
+        Agilent8164,
+        LowVisionUSB2000Spectrometer,
+        VoltageOutput,
+        CHAMELEON,
         Undefined = 255,
     };
 
@@ -60,6 +74,9 @@ namespace CommsLibrary
     /// </summary>
     internal delegate void DataRecievedEventHandler(object sender, DataRecievedEventArgs args);
     internal delegate void DataSendEventHandler(object sender, DataSendEventArgs args);
+
+    internal class DataRecievedEventArgs : EventArgs { }
+    internal class DataSendEventArgs : EventArgs { }
 
     /// <summary>
     /// Contract for every instrument driver; GetParam picks the reading by a function name taken

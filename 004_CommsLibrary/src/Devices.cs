@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using Fieldmax2DLLServerNET;
 using NationalInstruments.VisaNS;
 

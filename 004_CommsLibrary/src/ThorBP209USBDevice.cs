@@ -5,6 +5,7 @@ using System.Threading;
 using System.IO;
 
 using Thorlabs.TLBP2.Interop;
+using Thorlabs.BP2;
 
 using Microsoft.Win32;
 using SciChart.Charting.Model.DataSeries;

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using Thorlabs.BP2;
 namespace Thorlabs.TLBP2.Interop
 {
   /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.IO;
-using SerialComm;
 using System.IO.Ports;
 using System.Threading;
 
@@ -364,7 +363,7 @@ namespace STM32FX
                 bool success = false;
                 do
                 {
-                    success = serial.Transfer("?PMSG", ref sReceived, ref receivedByteCnt);
+                    success = serial.Transfer("?PMSG", out sReceived, out receivedByteCnt);
                 } while (!success && cnt++ < 20);
 
                 serial.Disconnect();
@@ -410,7 +409,7 @@ namespace STM32FX
             serial.Timeout = BTL_FLASH_ERASE_PERIOD;
             try
             {
-                serial.Transfer(BTL_DELETE_APP_CMD, ref sReceived, ref receivedByteCnt);
+                serial.Transfer(BTL_DELETE_APP_CMD, out sReceived, out receivedByteCnt);
                 serial.Disconnect();
             }
             catch (Exception e)
@@ -455,7 +454,7 @@ namespace STM32FX
             {
                 // Writes are unlocked before any record is sent. The matching lock is sent after
                 // the last record.
-                serial.Transfer(BTL_UNLOCK_CMD, ref sReceived, ref receivedByteCnt);
+                serial.Transfer(BTL_UNLOCK_CMD, out sReceived, out receivedByteCnt);
             }
             catch (Exception e)
             {
@@ -517,7 +516,7 @@ namespace STM32FX
                     {
                         // The raw HEX line is sent unchanged behind the write prefix, and the
                         // bootloader checks and stores it itself.
-                        success = serial.Transfer(BTL_WRITE_CMD + sRecord, ref sReceived, ref receivedByteCnt);
+                        success = serial.Transfer(BTL_WRITE_CMD + sRecord, out sReceived, out receivedByteCnt);
                         if (displaySR)
                         {
                             if (success) Console.Write(".");
@@ -541,7 +540,7 @@ namespace STM32FX
             {
                 // Flash writes are locked again only after every line, including the End of File
                 // record, has been accepted.
-                serial.Transfer(BTL_LOCK_CMD, ref sReceived, ref receivedByteCnt);
+                serial.Transfer(BTL_LOCK_CMD, out sReceived, out receivedByteCnt);
                 serial.Disconnect();
             }
             catch (Exception e)
@@ -573,7 +572,7 @@ namespace STM32FX
                 if (!serial.Connect()) return false;
 
                 // Get SW Version
-                serial.Transfer("?SYS:SV", ref sReceived, ref receivedByteCnt);
+                serial.Transfer("?SYS:SV", out sReceived, out receivedByteCnt);
                 serial.Disconnect();
 
                 // The invariant culture makes "1.5" parse the same way on every system locale. A
