@@ -102,7 +102,7 @@ namespace AOMInterpolationLibrary
                 return fixedRegionIsGood;
             }
 
-            if (FlipData() == false)
+            if (fixedRegionIsGood && FlipData() == false)
             {
                 fixedRegionFailure = "Encountered a problem processing " + fixedTableDelimiter + " region of " + filename;
                 fixedRegionIsGood = false;

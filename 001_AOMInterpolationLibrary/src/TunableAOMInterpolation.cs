@@ -163,12 +163,12 @@ namespace AOMInterpolationLibrary
                             {
                                 rawFreqCalibrationData.Add((int)wavelength, freq);
                             } else {
-                                frequencyRegionFailure = "Duplicate data in " + powerTableDelimiter + " region of " + filename + "at line " + (row + 1).ToString();
+                                frequencyRegionFailure = "Duplicate data in " + freqTableDelimiter + " region of " + filename + "at line " + (row + 1).ToString();
                                 frequencyRegionIsGood = false;
                                 break;
                             }
                         } else {
-                            frequencyRegionFailure = "Missing column data in " + powerTableDelimiter + " region of " + filename + "at line " + (row + 1).ToString();
+                            frequencyRegionFailure = "Missing column data in " + freqTableDelimiter + " region of " + filename + "at line " + (row + 1).ToString();
                             frequencyRegionIsGood = false;
                             break;
                         }
@@ -258,10 +258,8 @@ namespace AOMInterpolationLibrary
                     int upperIndex = 0;
                     int maxValueIndex = 0;
 
-                    // GetUpperBound(0) is the length minus one, so the last power row of each
-                    // column is left out of the curve.
-                    double[] tempDataArray = new double[normalizedData.GetUpperBound(0)];
-                    for (int i = 0; i < normalizedData.GetUpperBound(0); i++)
+                    double[] tempDataArray = new double[normalizedData.GetLength(0)];
+                    for (int i = 0; i < normalizedData.GetLength(0); i++)
                     {
                         tempDataArray[i] = normalizedData[i, wavelengthIndex];
                     }

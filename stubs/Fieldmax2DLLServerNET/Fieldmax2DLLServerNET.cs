@@ -111,9 +111,10 @@ namespace Fieldmax2DLLServerNET
             if (devices == null || cFM2Devices.Attached.Count == 0)
                 throw new COMException("No FieldMax II probe attached");
             IFM2DeviceEvents sink = devices.Sink;
+            cFM2Device[] probes = cFM2Devices.Attached.ToArray();   // the probes present when scanning starts
             timer = new Timer(_ =>
             {
-                foreach (cFM2Device probe in cFM2Devices.Attached)
+                foreach (cFM2Device probe in probes)
                     probe.LastData = probe.Read();
                 sink.CallbackEvent = "MeasurementData";
                 sink.NotifyData(sink);
