@@ -131,6 +131,7 @@ namespace ChameleonDiscoveryGUI
 
             GDDThreadRunning = false;
             WavelengthThreadRunning = false;
+            port.ConnectionEvent -= port_DisconnectionEvent;
         }
 
         private void GDDTuningThread(Object stateInfo)
@@ -793,7 +794,7 @@ namespace ChameleonDiscoveryGUI
             // used below to find where the edited point lands after sorting.
             int oldValue = CurvePoints[editedRowIndex].Wavelength;
 
-            if (CurvePoints[editedRowIndex].Wavelength < wavelengthMin && CurvePoints[editedRowIndex].Wavelength > wavelengthMax)
+            if (CurvePoints[editedRowIndex].Wavelength != 0 && (CurvePoints[editedRowIndex].Wavelength < wavelengthMin || CurvePoints[editedRowIndex].Wavelength > wavelengthMax))
             {
                 CurvePoints[editedRowIndex].Wavelength = oldCellValue;
             }

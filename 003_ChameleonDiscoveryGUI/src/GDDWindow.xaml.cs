@@ -126,6 +126,7 @@ namespace ChameleonDiscoveryGUI
             // The polling loop reads its flag once per pass, so it stops within about 200 ms.
             GDDThreadRunning = false;
             WavelengthThreadRunning = false;
+            port.ConnectionEvent -= port_DisconnectionEvent;
         }
 
         // The thread for updating the GDD tuning status
@@ -823,7 +824,7 @@ namespace ChameleonDiscoveryGUI
             List<CurvePoint> points = new List<CurvePoint>();
             List<CurvePoint> points2 = new List<CurvePoint>();
             int wavelengthHolder = CurvePoints[editedRowIndex].Wavelength;
-            if (CurvePoints[editedRowIndex].Wavelength < this.wavelengthMin && CurvePoints[editedRowIndex].Wavelength > this.wavelengthMax)
+            if (CurvePoints[editedRowIndex].Wavelength != 0 && (CurvePoints[editedRowIndex].Wavelength < this.wavelengthMin || CurvePoints[editedRowIndex].Wavelength > this.wavelengthMax))
             {
                 CurvePoints[editedRowIndex].Wavelength = oldCellValue;
             }

@@ -6,7 +6,6 @@ using System.Diagnostics;
 
 
 using CommsLibrary;
-using SerialProtocol;
 
 namespace WPFLibrary
 {

@@ -11,7 +11,6 @@ using System.Windows.Markup;
 using System.Threading;
 
 using CommsLibrary;
-using SerialProtocol;
 using System.Collections.ObjectModel;
 
 namespace WPFLibrary

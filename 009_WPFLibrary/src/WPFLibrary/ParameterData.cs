@@ -2,8 +2,9 @@ using System;
 using CommsLibrary;
 using System.ComponentModel;
 using System.Xml.Serialization;
+using System.Windows.Media;
 
-namespace ChameleonDiscoveryGUI
+namespace WPFLibrary
 {
     /// <summary>
     /// Serializable as a whole, but the XmlIgnore members (TimeStamp, Text, Data, DataValid,
@@ -26,6 +27,9 @@ namespace ChameleonDiscoveryGUI
         private string text = String.Empty;
         private float data;
         private bool dataValid;
+        private Color lineColor = Colors.Black;
+        private bool deviceFound;
+        private int deviceInstance;
 
         private Device device;
 
@@ -56,6 +60,16 @@ namespace ChameleonDiscoveryGUI
             function = Function;
             list = List;
             retrievalFrequency = RetrieveFrequency;
+        }
+
+        /// <summary>
+        /// As the seven-argument form, with the colour the parameter is drawn in.
+        /// </summary>
+        public ParameterData(string Description, DeviceType DeviceType, int DeviceID, string FunctionPrefix,
+            string Function, Color LineColor, bool List, uint RetrieveFrequency)
+            : this(Description, DeviceType, DeviceID, FunctionPrefix, Function, List, RetrieveFrequency)
+        {
+            lineColor = LineColor;
         }
 
         [Description("The description of the parameter.")]
@@ -119,6 +133,46 @@ namespace ChameleonDiscoveryGUI
                 // reformatted.
                 decimalPointFormatter = "F" + value.ToString();
             }
+        }
+
+        [Description("The colour of the parameter's line on a graph.")]
+        public Color LineColor
+        {
+            get { return lineColor; }
+            set { lineColor = value; }
+        }
+
+        /// <summary>
+        /// The parameter's name, which is its function string, e.g. "PSU:VOLTS"; a CSV column is
+        /// headed FunctionPrefix + Name.
+        /// </summary>
+        [XmlIgnore]
+        [Browsable(false)]
+        public string Name
+        {
+            get { return function; }
+        }
+
+        /// <summary>
+        /// Set once the device that answers this parameter has been found; until then it is not read.
+        /// </summary>
+        [XmlIgnore]
+        [Browsable(false)]
+        public bool DeviceFound
+        {
+            get { return deviceFound; }
+            set { deviceFound = value; }
+        }
+
+        /// <summary>
+        /// Index of the found device in Devices.DeviceArray[(int)DeviceType].
+        /// </summary>
+        [XmlIgnore]
+        [Browsable(false)]
+        public int DeviceInstance
+        {
+            get { return deviceInstance; }
+            set { deviceInstance = value; }
         }
 
         [XmlIgnore]

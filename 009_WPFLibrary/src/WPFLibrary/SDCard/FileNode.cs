@@ -57,7 +57,7 @@ namespace WPFLibrary.SDCard
             get { return fileDetailsVisibility; }
             set { 
                 fileDetailsVisibility = value;
-                OnPropertyChanged(new PropertyChangedEventArgs("ContextMenuVisibility"));
+                OnPropertyChanged(new PropertyChangedEventArgs("FileDetailsVisibility"));
             }
         }
 

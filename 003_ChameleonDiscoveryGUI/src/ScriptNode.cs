@@ -1,0 +1,46 @@
+using System.ComponentModel;
+using System.IO;
+
+namespace ChameleonDiscoveryGUI
+{
+    /// <summary>
+    /// One step of a script in ScriptForm: the text shown for it, the result of its last run,
+    /// whether it is running, and how it runs, logs and saves itself.
+    /// </summary>
+    public abstract class ScriptNode : INotifyPropertyChanged
+    {
+        public abstract string ScriptStep { get; set; }
+        public abstract string Result { get; set; }
+        public abstract bool ScriptActive { get; set; }
+
+        public abstract string Execute(string logFileName);
+        public abstract void Save(string file);
+
+        public void WriteToLog(string fileName, string text)
+        {
+            try
+            {
+                // One line per call, appended; a failed write is swallowed so the script goes on.
+                StreamWriter sw = new StreamWriter(fileName, true);
+                sw.WriteLine(text);
+                sw.Close();
+                sw.Dispose();
+            }
+            catch
+            {
+            }
+        }
+
+        #region property changed event implementation
+        protected void OnPropertyChanged(PropertyChangedEventArgs e)
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, e);
+            }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+        #endregion
+    }
+}
