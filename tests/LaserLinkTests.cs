@@ -76,17 +76,6 @@ namespace Tests
         }
 
         [Fact]
-        public void LaserLink_Open_ReadsPromptAndRaisesConnectedEvent()
-        {
-            List<bool> events = new List<bool>();
-            GenericConnectionClass link = OpenLink<GenericConnectionClass>(new Dictionary<string, string>(), events);
-
-            Assert.True(link.Connected);
-            Assert.Equal("AXON>", link.PromptText);
-            Assert.Equal(new[] { true }, events);
-        }
-
-        [Fact]
         public void LaserLink_OpenWithNoPromptAnswered_StaysClosedAndRaisesNothing()
         {
             List<bool> events = new List<bool>();
@@ -161,10 +150,12 @@ namespace Tests
         }
 
         [Fact]
-        public void LaserLink_Close_RaisesDisconnectedEvent()
+        public void LaserLink_OpenThenClose_RaisesConnectedThenDisconnectedEvent()
         {
             List<bool> events = new List<bool>();
             GenericConnectionClass link = OpenLink<GenericConnectionClass>(new Dictionary<string, string>(), events);
+            Assert.True(link.Connected);
+            Assert.Equal("AXON>", link.PromptText);
 
             link.Close();
 

@@ -54,6 +54,15 @@ namespace ChameleonDiscoveryGUI
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             port.Close();
+
+            if (gddDlg != null)
+                gddDlg.Close();
+            if (scriptDlg != null)
+                scriptDlg.Close();
+            if (commandDlg != null)
+                commandDlg.Close();
+            if (faultDlg != null)
+                faultDlg.Close();
         }
 
         private void ConnectButton_Click(object sender, RoutedEventArgs e)

@@ -26,7 +26,7 @@ namespace ChameleonDiscoveryGUI
 
             if (touchscreen)
             {
-                System.Diagnostics.Process.Start("osk.exe");
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("osk.exe") { UseShellExecute = true });
             }
 
             textBox.Focus();            

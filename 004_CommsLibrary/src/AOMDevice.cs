@@ -45,7 +45,19 @@ namespace CommsLibrary
                 port.Open();
                 Connected = IsOpen = true;
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is InvalidOperationException)
+            catch (IOException)
+            {
+                Connected = IsOpen = false;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                Connected = IsOpen = false;
+            }
+            catch (ArgumentException)
+            {
+                Connected = IsOpen = false;
+            }
+            catch (InvalidOperationException)
             {
                 Connected = IsOpen = false;
             }
@@ -73,7 +85,15 @@ namespace CommsLibrary
                 port.WriteLine(command);
                 return true;
             }
-            catch (Exception e) when (e is IOException || e is InvalidOperationException || e is TimeoutException)
+            catch (IOException)
+            {
+                return false;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
+            catch (TimeoutException)
             {
                 return false;
             }

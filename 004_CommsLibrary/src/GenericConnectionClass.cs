@@ -185,7 +185,19 @@ namespace CommsLibrary
                     port.Open();
                     Connected = IsOpen = true;
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is InvalidOperationException)
+                catch (IOException)
+                {
+                    Connected = IsOpen = false;
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    Connected = IsOpen = false;
+                }
+                catch (ArgumentException)
+                {
+                    Connected = IsOpen = false;
+                }
+                catch (InvalidOperationException)
                 {
                     Connected = IsOpen = false;
                 }
@@ -327,7 +339,17 @@ namespace CommsLibrary
                 {
                     reply = "";
                 }
-                catch (Exception e) when (e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException)
+                catch (IOException)
+                {
+                    reply = "";
+                    lost = true;
+                }
+                catch (InvalidOperationException)
+                {
+                    reply = "";
+                    lost = true;
+                }
+                catch (UnauthorizedAccessException)
                 {
                     reply = "";
                     lost = true;
@@ -526,7 +548,15 @@ namespace CommsLibrary
                 catch (TimeoutException)
                 {
                 }
-                catch (Exception e) when (e is IOException || e is InvalidOperationException || e is UnauthorizedAccessException)
+                catch (IOException)
+                {
+                    lost = true;
+                }
+                catch (InvalidOperationException)
+                {
+                    lost = true;
+                }
+                catch (UnauthorizedAccessException)
                 {
                     lost = true;
                 }

@@ -65,7 +65,7 @@ namespace Xceed.Wpf.Toolkit
             CommitText();
             T step = Increment ?? DefaultIncrement;
             T start = Value ?? Minimum ?? default(T);
-            Value = direction > 0 ? Add(start, step) : Subtract(start, step);
+            Value = Clamp(direction > 0 ? Add(start, step) : Subtract(start, step));
         }
 
         /// <summary>Takes the typed text as the new value; text that is no number puts back the current value.</summary>
@@ -75,7 +75,7 @@ namespace Xceed.Wpf.Toolkit
             if (string.IsNullOrWhiteSpace(Text))
                 Value = null;
             else if (TryParse(Text, out parsed))
-                Value = parsed;
+                Value = Clamp(parsed);
             ShowValue();
         }
 

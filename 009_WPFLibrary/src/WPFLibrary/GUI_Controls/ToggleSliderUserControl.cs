@@ -16,9 +16,7 @@ namespace WPFLibrary.GUI_Controls
         public static readonly DependencyProperty IsOnProperty = DependencyProperty.Register("IsOn", typeof(bool), typeof(ToggleSliderUserControl),
             new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.AffectsRender));
 
-        public static readonly DependencyProperty OnBrushProperty = DependencyProperty.Register("OnBrush", typeof(Brush), typeof(ToggleSliderUserControl),
-            new FrameworkPropertyMetadata(Brushes.LimeGreen, FrameworkPropertyMetadataOptions.AffectsRender));
-
+        private static readonly Brush onBrush = Brushes.LimeGreen;
         private static readonly Brush offBrush = Brushes.LightGray;
         private static readonly Pen outline = new Pen(Brushes.Gray, 1);
 
@@ -34,13 +32,6 @@ namespace WPFLibrary.GUI_Controls
         {
             get { return (bool)GetValue(IsOnProperty); }
             set { SetValue(IsOnProperty, value); }
-        }
-
-        /// <summary>The track colour when on.</summary>
-        public Brush OnBrush
-        {
-            get { return (Brush)GetValue(OnBrushProperty); }
-            set { SetValue(OnBrushProperty, value); }
         }
 
         protected override Size MeasureOverride(Size constraint)
@@ -61,7 +52,7 @@ namespace WPFLibrary.GUI_Controls
             Rect track = new Rect(1, 1, width - 2, height - 2);
             double radius = track.Height / 2;
             Geometry trackGeometry = GeometryHelper.GetRoundRectangle(track, new Thickness(1), new CornerRadius(radius));
-            drawingContext.DrawGeometry(IsOn ? OnBrush : offBrush, outline, trackGeometry);
+            drawingContext.DrawGeometry(IsOn ? onBrush : offBrush, outline, trackGeometry);
 
             double thumbRadius = radius - 2;
             double thumbX = IsOn ? track.Right - radius : track.Left + radius;

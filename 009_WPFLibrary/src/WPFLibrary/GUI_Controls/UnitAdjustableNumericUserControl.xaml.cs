@@ -190,7 +190,7 @@ namespace WPFLibrary.GUI_Controls
             // only mark the caret as user-placed. Other keys change nothing here. Nothing happens
             // if the text doesn't parse as an int.
             int value;
-            // Taken before NumericValue is set. The setter's PropertyChanged makes the binding
+            // Taken before NumericValue is set. The setter makes the binding
             // rewrite Text at once, so the caret code below compares this old length with the new
             // one to see if the digit count changed.
             int arraySizeOldValue = theTextBox.Text.Length;
@@ -380,15 +380,16 @@ namespace WPFLibrary.GUI_Controls
         /// </summary>
         public int NumericValue
         {
-            // The getter reads the field, not the dependency property. The XAML binding
-            // (ElementName=uc) sees changes through PropertyChanged.
+            // The getter reads the field. The XAML binding (ElementName=uc) reads the
+            // dependency property, which the setter keeps in step.
             get { return numericValue; }
             set
             {
                 // This always raises PropertyChanged, even when the value is the same. The bound
-                // text box is rewritten each time, which resets the caret that the arrow-key code
-                // restores.
+                // text box is rewritten when the value changes, which resets the caret that the
+                // arrow-key code restores.
                 numericValue = value;
+                SetCurrentValue(Value, value);
                 OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs("NumericValue"));
             }
         }

@@ -488,7 +488,7 @@ namespace WPFLibrary.Production_Controls
                 if (FixedAOMUSBControl)
                     fixedInterpolate.aom.SendCommand((value) ? "I0" : "I1");
                 else
-                    laser.SendCommand("AOMFEXTMODE=" + ((value) ? "0" : "1"));
+                    laser.SendCommand("AOMFEXTMODE=" + ((value) ? "1" : "0"));
 
                 OnPropertyChanged(new PropertyChangedEventArgs("FixedAOMMode"));
             }
