@@ -218,7 +218,7 @@ namespace ChameleonDiscoveryGUI
             }
         }
 
-        public void WriteToLog(string logFileName, string text)
+        public static void WriteToLog(string logFileName, string text)
         {
             try
             {

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.IO;
 
 namespace ChameleonDiscoveryGUI
 {
@@ -16,19 +15,10 @@ namespace ChameleonDiscoveryGUI
         public abstract string Execute(string logFileName);
         public abstract void Save(string file);
 
+        /// <summary>Appends one line to the run's log, as ScriptForm does for its own lines.</summary>
         public void WriteToLog(string fileName, string text)
         {
-            try
-            {
-                // One line per call, appended; a failed write is swallowed so the script goes on.
-                StreamWriter sw = new StreamWriter(fileName, true);
-                sw.WriteLine(text);
-                sw.Close();
-                sw.Dispose();
-            }
-            catch
-            {
-            }
+            ScriptForm.WriteToLog(fileName, text);
         }
 
         #region property changed event implementation
