@@ -101,6 +101,24 @@ public class AOMInterpolationTests : IDisposable
         Assert.Null(aom.DoInterpolate(-1));
     }
 
+    [Fact]
+    public void Fixed_FirstPointAboveLowSteps_ExtrapolatesFromFirstSegmentInCommaCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var aom = new FixedAOMInterpolation();
+            // Powers 1..4 give 10.0, 20, 60 and 100 %, so 5 % lies below the first point.
+            Assert.True(aom.ParseRawFile(Write(FixedHead + "\n1\t10.0\n2\t20\n3\t60\n4\t100\n")), aom.FixedRegionFailure);
+            Assert.Equal("L1D0.50", aom.DoInterpolate(5));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     [Theory]
     [InlineData("[Other]\n0\t0\n", "Missing " + FixedHead + " region in {0}")]
     [InlineData(FixedHead + "\n0\t0\n" + FixedHead + "\n1\t1\n", "Duplicate " + FixedHead + " region found in {0}")]

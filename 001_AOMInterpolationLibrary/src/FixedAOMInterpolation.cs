@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace AOMInterpolationLibrary
 {
@@ -70,7 +71,7 @@ namespace AOMInterpolationLibrary
                     if (col.Length == FixedTableColumns)
                     {
                         double data = 0;
-                        if (double.TryParse(col[1], out data) == false)
+                        if (double.TryParse(col[1], NumberStyles.Float, CultureInfo.InvariantCulture, out data) == false)
                         {
                             fixedRegionFailure = "Invalid data in " + fixedTableDelimiter + " region of " + filename + " at line " + (row+1).ToString();
                             fixedRegionIsGood = false;
@@ -78,7 +79,7 @@ namespace AOMInterpolationLibrary
                         } else {
                             rawCalibrationData[row] = data;
                             double power = 0;
-                            if (double.TryParse(col[0], out power))
+                            if (double.TryParse(col[0], NumberStyles.Float, CultureInfo.InvariantCulture, out power))
                             {
                                 powerAxisValues[row] = power;
                             }
@@ -136,7 +137,7 @@ namespace AOMInterpolationLibrary
             double transPower = Interpolate1DForX(tempPowData, tempTrans, transmission);
 
             string outputCommand = "L1D";
-            outputCommand = outputCommand + transPower.ToString("F2");
+            outputCommand = outputCommand + transPower.ToString("F2", CultureInfo.InvariantCulture);
             return outputCommand;
         }
 
@@ -299,7 +300,8 @@ namespace AOMInterpolationLibrary
 
         /// <summary>
         /// Inverse lookup: finds the segment whose y values bracket ycord and returns the x on that
-        /// line. Past the data it extrapolates from the last two points. A flat segment yields 0.
+        /// line. Below the data it extrapolates from the first two points, past it from the last
+        /// two. A flat segment yields 0.
         /// </summary>
         private double Interpolate1DForY(double[] yAxis, double[] xAxis, int ycord)
         {
@@ -315,7 +317,7 @@ namespace AOMInterpolationLibrary
                     upperIndex = i;
                     break;
                 }
-                else if (ycord >= yAxis[i] && ycord < yAxis[i + 1])
+                else if ((i == 0 && ycord < yAxis[0]) || (ycord >= yAxis[i] && ycord < yAxis[i + 1]))
                 {
                     lowerIndex = i;
                     upperIndex = i + 1;
