@@ -110,7 +110,9 @@ namespace ChameleonDiscoveryGUI
                 output.Dispose();
             }
             catch
-            { }
+            {
+                throw;
+            }
         }
     }
 }

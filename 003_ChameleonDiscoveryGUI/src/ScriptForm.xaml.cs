@@ -452,10 +452,18 @@ namespace ChameleonDiscoveryGUI
             // Pressing 'OK'
             if (d.ShowDialog() == true)
             {
-                // Each node writes itself through Save. The file is not cleared here first.
-                foreach (ScriptNode scriptNode in TheItems)
+                // Each node writes itself through Save. The file is not cleared here first. A
+                // failed write stops the save and is shown.
+                try
                 {
-                    scriptNode.Save(d.FileName);
+                    foreach (ScriptNode scriptNode in TheItems)
+                    {
+                        scriptNode.Save(d.FileName);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
                 }
             }
         }
