@@ -48,7 +48,7 @@ namespace ChameleonDiscoveryGUI
 
       // Send the command to the unit
       string reply = string.Empty;
-      if (this.port.Connected)
+      if (null != this.port && this.port.Connected)
       {
           this.port.Transaction(this.nextCommand, out reply);
       }
@@ -187,7 +187,7 @@ namespace ChameleonDiscoveryGUI
             this.previousCommandIndex = this.previousCommands.Count - 1;
 
             // Block reply containing the password
-            if (reply.Contains(nextCommand))
+            if (nextCommand.Length > 0 && reply.Contains(nextCommand))
             {
               // A fixed run of ten asterisks also hides the password's length.
               reply = reply.Replace(nextCommand, "**********");
@@ -205,7 +205,10 @@ namespace ChameleonDiscoveryGUI
             this.theReply = this.nextCommand + " " + reply;
           }
           this.passwordEntry = false;
-          this.port.expectEcho = true;
+          if (null != this.port)
+          {
+            this.port.expectEcho = true;
+          }
         }
         this.nextCommand = "";
         this.DrawDisplay();
@@ -279,6 +282,7 @@ namespace ChameleonDiscoveryGUI
             {
                 // Just the next command to dispay -- no previous reply.
                 replyPlusPrompt = promptText + this.nextCommand;
+                this.passwordEntryInProgress = false;
             }
         }
 
