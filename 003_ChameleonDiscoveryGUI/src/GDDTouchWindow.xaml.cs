@@ -743,7 +743,7 @@ namespace ChameleonDiscoveryGUI
 
         private void PopulateMaxGDDPoints(Object stateInfo)
         {
-            MaxGDDSeries.DataSeries = maxGDDSeries;
+            this.Dispatcher.Invoke(new Action(() => { MaxGDDSeries.DataSeries = maxGDDSeries; }));
             maxGDDSeries.Clear();
             localMaxGDDCopy.Clear();
             // The max GDD is sampled every 20 units from the minimum to the maximum wavelength
