@@ -235,6 +235,7 @@ namespace ChameleonDiscoveryGUI
                 this.PopulateCurvePoints(CurvesListBox.SelectedIndex);
                 // disable the table from changing
                 this.CurveNameChecker();
+                this.oldCurveSelection = CurvesListBox.SelectedIndex;
             }
         }
 
@@ -776,7 +777,7 @@ namespace ChameleonDiscoveryGUI
         // Populate the MaxGDDSeries data
         private void PopulateMaxGDDPoints(object stateInfo)
         {
-            MaxGDDSeries.DataSeries = maxGDDSeries;
+            Dispatcher.Invoke(new Action(() => MaxGDDSeries.DataSeries = maxGDDSeries));
             maxGDDSeries.Clear();
             // Cleared first so Add does not throw on keys left from an earlier run.
             localMaxGDDCopy.Clear();
@@ -790,7 +791,7 @@ namespace ChameleonDiscoveryGUI
                 localMaxGDDCopy.Add(ii, theMaxGDD);
             }
             // The limiter reads localMaxGDDCopy, so it is run again once the samples exist.
-            this.CurvePointsLimiter();
+            Dispatcher.Invoke(new Action(this.CurvePointsLimiter));
         }
 #endregion
         private bool ListHasDuplicateWavelengths(List<CurvePoint> theOriginal)
