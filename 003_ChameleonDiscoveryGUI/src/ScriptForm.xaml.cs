@@ -24,7 +24,8 @@ namespace ChameleonDiscoveryGUI
 
         string FilePath = "Empty";
         string logFileName = string.Empty;
-        bool scriptRunning;
+        volatile bool scriptRunning;
+        volatile bool threadBusy;
 
         private ObservableCollection<ScriptNode> theItems = new ObservableCollection<ScriptNode>();
         public ObservableCollection<ScriptNode> TheItems
@@ -148,7 +149,6 @@ namespace ChameleonDiscoveryGUI
             // WriteToLog appends, so each run adds a new header line to the same file.
             WriteToLog(FilePath, "Type\tTime\tMilliseconds\tCommand\tReply");
 
-            scriptRunning = true;
             // RepeatScript is read on every pass, so ticking or clearing the checkbox takes effect
             // at the next loop. For example, with loopEnd 3 and loopCount starting at 0, the
             // passes are 0, 1 and 2.
@@ -157,7 +157,8 @@ namespace ChameleonDiscoveryGUI
                 LoopString = "Loop " + (loopCount+1).ToString();
                 // Use linq to select the selected through last step and call execute
                 // on all of them.
-                foreach (var anode in TheItems.Skip(scriptStart))
+                List<ScriptNode> steps = Dispatcher.Invoke(() => TheItems.Skip(scriptStart).ToList());
+                foreach (var anode in steps)
                 {
                     // Check for stop button pressed.
                     if(!scriptRunning)
@@ -186,6 +187,7 @@ namespace ChameleonDiscoveryGUI
             scriptRunning = false;
             ToggleRunStatus(false);
             LoopString = string.Empty;
+            threadBusy = false;
         }
 
         /// <summary>
@@ -332,6 +334,10 @@ namespace ChameleonDiscoveryGUI
             // If no scripts are currently running , then we can execute the script.
             if (!scriptRunning)
             {
+                if (threadBusy)
+                {
+                    return;
+                }
                 // The status shows running before the start-step prompt appears.
                 ToggleRunStatus(true);
                 if (scriptDataGrid.SelectedItem != null)
@@ -368,6 +374,8 @@ namespace ChameleonDiscoveryGUI
                 }
                 // The script runs on a pool thread so the window stays responsive. The array order
                 // {start, loops} must match the unpacking in ScriptThread.
+                scriptRunning = true;
+                threadBusy = true;
                 ThreadPool.QueueUserWorkItem(new WaitCallback(ScriptThread), new Object[] {scriptStart, numLoops});
             }
             else
