@@ -217,15 +217,18 @@ namespace CommsLibrary
                                     // The scan loop runs on a pool thread and writes the public
                                     // centroid, intensity and series members from there.
                                     ThreadPool.QueueUserWorkItem(new WaitCallback(ScanThread));
+
+                                    Connected = true;
+                                    IsOpen = true;
                                 }
                                 catch
                                 {
                                     Connected = true;
                                     IsOpen = false;
+                                    // Close only releases an open device, so the half-set-up one is released here.
+                                    bp2Device.Dispose();
+                                    bp2Device = null;
                                 }
-
-                                Connected = true;
-                                IsOpen = true;
                             }
                             else
                             {
@@ -309,8 +312,8 @@ namespace CommsLibrary
                                     slitData[0].SlitSamplesIntensities[i]);
                             }
 
-                            List<double> pos = slitData[1].SlitSamplesPositions.ToList().ConvertAll(x => (double)x);
-                            List<double> intens = slitData[1].SlitSamplesIntensities.ToList().ConvertAll(x => (double)x);
+                            List<double> pos = slitData[1].SlitSamplesPositions.Take((int)slitData[1].SlitSampleCount).ToList().ConvertAll(x => (double)x);
+                            List<double> intens = slitData[1].SlitSamplesIntensities.Take((int)slitData[1].SlitSampleCount).ToList().ConvertAll(x => (double)x);
 
                             boundYSlitdata.Clear();
                             boundYSlitdata.Append(pos, intens);
