@@ -79,6 +79,11 @@ public class DevicesTests
             Assert.True(meter.GetParam("ReadWavelength", out float nm));
             Assert.Equal(532f, nm);
             meter.Close();
+
+            var second = new FieldMaxIIDevice();
+            Assert.True(second.Connected);
+            second.Open();
+            Assert.True(second.GetParam("ReadPower", out power));
         }
         finally
         {

@@ -191,12 +191,12 @@ namespace CommsLibrary
         /// At 50 ms per poll, detection can block the constructor for up to about 100 polls.
         /// </summary>
         int detectionTimeout = 5000; // wait no more than this before deciding that theres no connection or nothing of that type connected
-        cFM2Listener FieldMax2Listener = null;  // this is the COM listener object for low level FM2 functions
+        static cFM2Listener FieldMax2Listener = null;  // this is the COM listener object for low level FM2 functions
         _IFM2Listener ThisListener = null;          // this is the deeper interface (_) to the COM DLL, not to be confused with the outer interface (IFM2DeviceEvents)
         cFM2ScanUSBForChange ScanUSBForChange = null;
         cFM2ScanForData ScanForData = null;
         _IFM2Device ThisDevice = null;  // a reference to the system level FM2 cFM2Device object, used to query actual devices. Not to be confused with this library's device objects
-        cFM2Notify NotifyMe = null;     // a COM callback object - complicated stuff
+        static cFM2Notify NotifyMe = null;     // a COM callback object - complicated stuff
         bool receivedMeasurement = false;
         #endregion
 
@@ -365,7 +365,7 @@ namespace CommsLibrary
         #region Construtor
         /// <summary>
         /// Only the first instance in a process creates the COM objects and waits for a probe;
-        /// later instances keep null listener fields and so cannot open.
+        /// later instances share the listener and notify objects it created.
         /// </summary>
         public FieldMaxIIDevice()
         {
@@ -425,8 +425,8 @@ namespace CommsLibrary
             }
             else    // detection already done, so just do some checks and do nothing more, much quicker
             {
-                // On later instances NotifyMe is this instance's own field and is never created,
-                // so this branch always reports not connected.
+                // On later instances NotifyMe is the shared object created by the first instance,
+                // so this branch reports its detection result.
                 if (NotifyMe != null)
                 {
                     if (NotifyMe.aDeviceWasFound == true)  // dead good
@@ -446,8 +446,7 @@ namespace CommsLibrary
         /// </summary>
         public override void Open()
         {
-            // Both are only set by the detecting constructor, so only the first instance created
-            // can open.
+            // Both are only set by the detecting constructor and are shared by all instances.
             if (FieldMax2Listener != null && NotifyMe != null)
             {
                 ScanForData = new cFM2ScanForData();
@@ -465,11 +464,11 @@ namespace CommsLibrary
                     ScanForData = null;
                 }
 
-                // If no probe was found selectedDevice is null and the next call throws, even
-                // after the COM error branch above.
+                // If no probe was found selectedDevice is null and the device stays closed.
                 ThisDevice = NotifyMe.selectedDevice;    // aha, this is the COM object we want
-                ThisDevice.RestartBatch();
-                IsOpen = true;
+                if (ThisDevice != null)
+                    ThisDevice.RestartBatch();
+                IsOpen = ThisDevice != null;
             }
             else
                 IsOpen = false;
