@@ -111,6 +111,22 @@ namespace Tests
             {
                 Assert.False(port.GetParam("?POWER", out string reply));
                 Assert.Equal("", reply);
+                Assert.False(port.GetParam("?POWER", out float power));
+            }
+            finally
+            {
+                port.Close();
+            }
+        }
+
+        [Fact]
+        public void EtherPort_PacketizedCommand_IsSentWithItsPrefix()
+        {
+            EtherPort port = OpenPort();
+            try
+            {
+                port.Packetized = true;
+                Assert.True(port.SendCommand("X"));
             }
             finally
             {

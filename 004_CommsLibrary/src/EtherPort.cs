@@ -376,12 +376,12 @@ namespace CommsLibrary
 		{
 			string value;
 
-			// The result of the lookup is ignored and true is always returned; when parsing fails,
+			// The result of the lookup is returned; when parsing fails,
 			// param is 0.
-			GetParam(query, out value);
+			bool ok = GetParam(query, out value);
 			Int32.TryParse(value, out param);
 
-			return true;
+			return ok;
 		}
 
 
@@ -389,10 +389,10 @@ namespace CommsLibrary
 		{
 			string value;
 
-			GetParam(query, out value);
+			bool ok = GetParam(query, out value);
 			float.TryParse(value, out param);
 
-			return true;
+			return ok;
 		}
 
 		static private byte[] PacketToByteArray(SocketPacket obj)
@@ -509,10 +509,9 @@ namespace CommsLibrary
             // This array is replaced by the result of PacketToByteArray below, so the size set
             // here is never used.
             byte[] dataToSend = new byte[command.Length + 9];
-			// The packet length is the command length including the added '\r', but the packetized
-			// branch writes three prefix bytes before the text, which needs length + 3 slots in
-			// Data.
-			SocketPacket sentPacket = new SocketPacket((ushort)command.Length);
+			// The packet length is the command length including the added '\r', plus three slots
+			// in Data when the packetized branch writes its prefix bytes before the text.
+			SocketPacket sentPacket = new SocketPacket((ushort)(packetized ? command.Length + 3 : command.Length));
 			if (packetized)
 			{
 				sentPacket.Data[0] = 0x00;//probably not a 0 TagType
@@ -541,7 +540,7 @@ namespace CommsLibrary
 
 			// The trailing byte sits at index payload length + 8, which is the last slot in the
 			// array from PacketToByteArray.
-			dataToSend[(ushort)command.Length+8]=0xFF; //expose the CRC
+			dataToSend[sentPacket.Length+8]=0xFF; //expose the CRC
 
             // Writing is skipped when the client is gone, and any write error closes the port
             // instead of propagating.
