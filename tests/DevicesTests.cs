@@ -43,6 +43,9 @@ public class DevicesTests
         try
         {
             ThorPM100USBDevice.GetDevices();
+            var unlisted = new ThorPM100USBDevice("P0009999");
+            unlisted.Open();
+            Assert.False(unlisted.IsOpen);
             var meter = new ThorPM100USBDevice("P0001234");
             meter.Open();
             Assert.True(meter.IsOpen);

@@ -48,6 +48,7 @@ namespace CommsLibrary
                 }
                 else
                 {
+                    deviceName = value;
                     DeviceInstance = 0;
                     Connected = false;
                 }
