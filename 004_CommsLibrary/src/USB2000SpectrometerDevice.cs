@@ -29,6 +29,7 @@ public class USB2000SpectrometerDevice : Device
     public float peakWavelength;
     public int peakIndex;
     public int peakCount;
+    private bool lastAcquisitionOk;
 
     static Dictionary<string, int> deviceList = new Dictionary<string, int>();
 
@@ -126,6 +127,7 @@ public class USB2000SpectrometerDevice : Device
     /// <param name="deviceSN">device identifier string (device serial number)</param>
     public USB2000SpectrometerDevice(string deviceSN)
     {
+        bool wrapperCreated = true;
         try
         {
             wrapper = new OmniDriver.NETWrapper();
@@ -133,12 +135,13 @@ public class USB2000SpectrometerDevice : Device
         }
         catch (Exception ex)
         {
+            wrapperCreated = false;
             Connected = false;
         }
 
         TypeOfDevice = DeviceType.USB2000Spectrometer;
         DeviceName = deviceSN;
-        Connected = true;
+        if (!wrapperCreated) Connected = false;
     }
 
     /// <summary>
@@ -152,6 +155,7 @@ public class USB2000SpectrometerDevice : Device
         bool done = false;
         double maximum = 2500, minimum = 500;
         string deviceName = "";
+        lastAcquisitionOk = false;
 
         if (IsOpen)
         {
@@ -274,6 +278,7 @@ public class USB2000SpectrometerDevice : Device
 
                 
             }
+            lastAcquisitionOk = done;
             // The output is normalised so the peak reads 800. For example, a maxValue of 2000
             // gives a scale of 0.4.
             double scale = 800 / maxValue;
@@ -350,7 +355,7 @@ public class USB2000SpectrometerDevice : Device
         if (function.Contains("PeakWavelength")) param = peakWavelength;
         else if (function.Contains("PeakIndex")) param = peakIndex;
         else if (function.Contains("PeakCount")) param = peakCount;
-        return true;
+        return lastAcquisitionOk;
     }
 
     /// <summary>
@@ -372,7 +377,7 @@ public class USB2000SpectrometerDevice : Device
         else if (function.Contains("PeakIndex")) param = peakIndex;
         else if (function.Contains("PeakCount")) param = peakCount;
 
-        return true;
+        return lastAcquisitionOk;
     }
 
     /// <summary>
@@ -392,7 +397,7 @@ public class USB2000SpectrometerDevice : Device
         if (function.Contains("PeakWavelength")) param = peakWavelength.ToString();
         else if (function.Contains("PeakIndex")) param = peakIndex.ToString();
         else if (function.Contains("PeakCount")) param = peakCount.ToString();
-        return true;
+        return lastAcquisitionOk;
     }
 }
 }
