@@ -125,6 +125,20 @@ namespace Tests
             Assert.Equal(new[] { "BTL:W=" + Data1 }, Received("BTL:W="));
         }
 
+        [Fact]
+        public void SerialProtocol_WriteThatThrows_LeavesThePortFreeForOtherThreads()
+        {
+            answer = line => "";
+            var link = new SerialProtocol(HostEnd, 115200);
+            Assert.True(link.Connect());
+            link.ForceDisconnect();
+
+            Assert.ThrowsAny<InvalidOperationException>(() => link.Write("X"));
+            var reader = new Thread(() => { try { link.ReadExisting(); } catch (InvalidOperationException) { } }) { IsBackground = true };
+            reader.Start();
+            Assert.True(reader.Join(2000));
+        }
+
         [Theory]
         [InlineData("1.5", 1.4f, true)]
         [InlineData("1.2", 1.5f, false)]

@@ -129,15 +129,18 @@ namespace STM32FX
 
         public void Write(string str)
         {
+            mutex.WaitOne();
             try
             {
-                mutex.WaitOne();
                 serialPort.Write(str);
-                mutex.ReleaseMutex();
             }
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                mutex.ReleaseMutex();
             }
         }
 
@@ -156,15 +159,18 @@ namespace STM32FX
         public string ReadExisting()
         {
             string lastReceived = string.Empty;
+            mutex.WaitOne();
             try
             {
-                mutex.WaitOne();
                 lastReceived = serialPort.ReadExisting();
-                mutex.ReleaseMutex();
             }
             catch (Exception)
             {
                 throw;
+            }
+            finally
+            {
+                mutex.ReleaseMutex();
             }
             return lastReceived;
         }
