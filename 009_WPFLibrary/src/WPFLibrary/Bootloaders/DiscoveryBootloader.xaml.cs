@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.IO;
 using System.Timers;
 using System.Windows.Threading;
+using System.Globalization;
 using STM32FX;
 
 namespace WPFLibrary.Bootloaders
@@ -675,7 +676,7 @@ namespace WPFLibrary.Bootloaders
             }
 
             double fw = 0;
-            double.TryParse(devVer, out fw);
+            double.TryParse(devVer, NumberStyles.Float, CultureInfo.InvariantCulture, out fw);
             return fw;
         }
 
@@ -697,7 +698,7 @@ namespace WPFLibrary.Bootloaders
                     }
                     else
                     {
-                        if (s[0] == -1)
+                        if (s.Length > 0 && s[0] == -1)
                             continue;
                         validFile = false;
                     }
@@ -790,7 +791,7 @@ namespace WPFLibrary.Bootloaders
             byte[] intBytes = new byte[80];
 
             //Basic S-Record check
-            if ((sRecord[0] == 'S') && ((sRecord[1] == '0') || (sRecord[1] == '3') || sRecord[1] == '7'))
+            if ((sRecord.Length >= 14) && (sRecord[0] == 'S') && ((sRecord[1] == '0') || (sRecord[1] == '3') || sRecord[1] == '7'))
             {
                 //OK, check record string consistency
 
@@ -802,7 +803,7 @@ namespace WPFLibrary.Bootloaders
                 // to a huge value and fails the 80-byte test below.
                 dataLength = (uint)(intBytes[0] - 5);
                         
-                if (dataLength <=80)
+                if (dataLength <=80 && sRecord.Length >= 14 + dataLength * 2)
                 {
                     //get 32 bit address (should ignore as we do not need to store it)
                     status &= ConvertBlock(sRecord.Substring(4), intBytes, ref bytes, 4, true);
@@ -1141,7 +1142,8 @@ namespace WPFLibrary.Bootloaders
 
         /// <summary>
         /// Runs on a pool thread. The completion event is raised in finally so the UI always hears
-        /// the outcome, and Upgrading is cleared after the handler returns.
+        /// the outcome. On failure Upgrading is cleared after the handler returns; on success the
+        /// handler clears it.
         /// </summary>
         public void DoFlash(Object stateInfo)
         {
@@ -1186,7 +1188,8 @@ namespace WPFLibrary.Bootloaders
                 {
                     upgradeCompleteEvent(this, new UpgradeEventArgs(theDeviceBeingUpgraded, result));
                 }
-                Upgrading = false;
+                if (!result)
+                    Upgrading = false;
             }
                       
         }
