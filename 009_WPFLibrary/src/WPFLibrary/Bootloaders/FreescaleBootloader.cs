@@ -12,8 +12,8 @@ namespace WPFLibrary.Bootloaders
         CommsLibrary.ChameleonPort port;
         public delegate void ProgressDelegate(int progress, int total);
         public delegate void StatusDelegate(string status);
-        public event StatusDelegate statusEvent;
-        public event ProgressDelegate progressEvent;
+        public event StatusDelegate statusEvent = delegate { };
+        public event ProgressDelegate progressEvent = delegate { };
 
         public string filename ="";
         public int softwareStartTimeout = 30;
@@ -57,7 +57,7 @@ namespace WPFLibrary.Bootloaders
                     {
                         // A line that fails validation but starts with this value is skipped
                         // without failing the file.
-                        if (text[0]==-1) //incase we open a binary file this is the error response
+                        if (text.Length > 0 && text[0]==-1) //incase we open a binary file this is the error response
                         {
                             continue;
                         }
@@ -104,7 +104,7 @@ namespace WPFLibrary.Bootloaders
             byte[] data = new byte[MAX_REQUEST_SIZE];
 
 
-            if (sRecord[0] == 'S' && (sRecord[1] == '0' | sRecord[1] == '3' | sRecord[1] == '7'))
+            if (sRecord.Length >= 4 && sRecord[0] == 'S' && (sRecord[1] == '0' | sRecord[1] == '3' | sRecord[1] == '7'))
             {
                 sRecordChecksum = 0;
                 /*count*/
@@ -117,7 +117,7 @@ namespace WPFLibrary.Bootloaders
 
                 // requestSize is unsigned, so a count below 5 wraps to a huge value and is
                 // rejected here as well.
-                if (requestSize <= MAX_REQUEST_SIZE)
+                if (requestSize <= MAX_REQUEST_SIZE && sRecord.Length >= 14 + requestSize * 2)
                 {
                     result &= ConvertBlock(sRecord.Substring(4), data, ref sRecordChecksum, 4, true);
                     // The address bytes were stored reversed, so data[0] is the least significant
@@ -496,7 +496,7 @@ namespace WPFLibrary.Bootloaders
                     elapsedTime = DateTime.Now - startTime;
                 } while (!str.Contains("SV") && elapsedTime.TotalSeconds < softwareStartTimeout);
 
-                if (str != "")
+                if (str.Contains("SV"))
                 {
                     statusEvent("Success");
                 }
@@ -543,6 +543,7 @@ namespace WPFLibrary.Bootloaders
                     receivedAck = false;
                     gotPeriod = false;
                     gotX = false;
+                    gotChar = true;
                     // Reading stops when a read fails, or when XON has arrived together with a
                     // period or an x.
                     while (gotChar && !(receivedAck & gotPeriod) && !(receivedAck & gotX))
