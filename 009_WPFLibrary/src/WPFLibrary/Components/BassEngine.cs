@@ -42,6 +42,7 @@ namespace WpfLibrary.Components
 		private static int _endSyncStatus = 0;
 		private static int _reachSyncStatus = 0;
 
+		[ThreadStatic]
 		private static float[] _gainData;
 		
 		private static long _startBytes = 0;
@@ -617,6 +618,7 @@ namespace WpfLibrary.Components
 					Thread.Sleep(50);
 				}
 				FreeStreamHandle(_activeStreamHandle);
+				_activeStreamHandle = 0;
 
 				// イベント通知
 				if (PlayStop != null)
@@ -863,7 +865,7 @@ namespace WpfLibrary.Components
 			// channel.
 			int count = length / 4;
 
-			// _gainData is shared by every DSP and only ever grows; it is reused across calls to
+			// _gainData is kept per thread and only ever grows; it is reused across calls to
 			// avoid an allocation per buffer.
 			if (_gainData == null || _gainData.Length < count)
 			{
@@ -1119,7 +1121,7 @@ namespace WpfLibrary.Components
 		{
 			int count = length / 4;
 
-			// The encode DSPs reuse the same growing buffer as the playback DSPs.
+			// The encode DSPs use the same per-thread growing buffer field as the playback DSPs.
 			if (_gainData == null || _gainData.Length < count)
 			{
 				_gainData = new float[count];
@@ -1272,7 +1274,12 @@ namespace WpfLibrary.Components
 			encoder.InputFile = null;
 			encoder.OutputFile = outputFile;
 			encoder.WAV_BitsPerSample = infoData.Bit;
-			encoder.Start(null, IntPtr.Zero, false);
+			if (!encoder.Start(null, IntPtr.Zero, false))
+			{
+				Bass.BASS_StreamFree(streamHandle);
+
+				return false;
+			}
 
 			// A smpl chunk carrying the loop points is added only when the source reports both
 			// loop points.
@@ -2127,13 +2134,13 @@ namespace WpfLibrary.Components
 
 		private static void _encodeWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
 		{
-			// A cancelled job raises no completion event; any other end reports the Result the
-			// encoder set.
+			// A cancelled job raises no completion event; a job that threw reports false, any other
+			// end reports the Result the encoder set.
 			if (!e.Cancelled)
 			{
 				if (DecodeComplete != null)
 				{
-					DecodeComplete((bool)e.Result);
+					DecodeComplete(e.Error == null && (bool)e.Result);
 				}
 			}
 		}
