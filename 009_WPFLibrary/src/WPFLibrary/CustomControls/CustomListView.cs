@@ -332,7 +332,7 @@ namespace WpfLibrary.CustomControls
             }
             _arrowBorders.Clear();
 
-            for (int i = 0; i < _columnDatas.Count; i++)
+            for (int i = 0; _columnDatas != null && i < _columnDatas.Count; i++)
             {
                 if (_columnDatas[i].IsVisible)
                 {
@@ -919,13 +919,13 @@ namespace WpfLibrary.CustomControls
             ColumnData data = ((GridViewColumnHeader)sender).Tag as ColumnData;
             if (data != null)
             {
-                // columnIndex counts visible columns up to the clicked one. For example, with
-                // columns A hidden, B and C visible, clicking C gives index 1.
+                // columnIndex counts visible, non-static columns up to the clicked one. For
+                // example, with columns A hidden, B and C visible, clicking C gives index 1.
                 int columnIndex = -1;
                 bool isSortSuccess = false;
                 for (int i = 0; i < _columnDatas.Count; i++)
                 {
-                    if (_columnDatas[i].IsVisible == true)
+                    if (_columnDatas[i].IsVisible == true && _columnDatas[i].IsStatic == false)
                     {
                         columnIndex++;
                         if (_columnDatas[i] == data)
@@ -1276,7 +1276,13 @@ namespace WpfLibrary.CustomControls
                         {
                             selectedItems.Add(item);
                         }
-                        _focusedItem = (ListViewItem)this.ItemContainerGenerator.ContainerFromIndex(index - 1);
+                        this.ScrollIntoView(this.Items[index - 1]);
+                        this.UpdateLayout();
+                        ListViewItem nextItem = (ListViewItem)this.ItemContainerGenerator.ContainerFromIndex(index - 1);
+                        if (nextItem != null)
+                        {
+                            _focusedItem = nextItem;
+                        }
                         if (_focusedItem.IsSelected == false)
                         {
                             _focusedItem.Focus();
@@ -1307,7 +1313,13 @@ namespace WpfLibrary.CustomControls
                         {
                             selectedItems.Add(item);
                         }
-                        _focusedItem = (ListViewItem)this.ItemContainerGenerator.ContainerFromIndex(index + 1);
+                        this.ScrollIntoView(this.Items[index + 1]);
+                        this.UpdateLayout();
+                        ListViewItem nextItem = (ListViewItem)this.ItemContainerGenerator.ContainerFromIndex(index + 1);
+                        if (nextItem != null)
+                        {
+                            _focusedItem = nextItem;
+                        }
                         if (_focusedItem.IsSelected == false)
                         {
                             _focusedItem.Focus();
