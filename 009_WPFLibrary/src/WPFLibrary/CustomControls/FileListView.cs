@@ -805,6 +805,8 @@ namespace WpfLibrary.CustomControls
                 SelectWithUpdate(filenames);
             } catch(IOException e){
                 MessageBox.Show(e.Message);
+            } catch(UnauthorizedAccessException e){
+                MessageBox.Show(e.Message);
             }
 
             SetWatcher();
@@ -2124,10 +2126,12 @@ namespace WpfLibrary.CustomControls
                 if (e.ChangeType == WatcherChangeTypes.Changed) {
                     // A content or attribute change to an item already listed only refreshes its
                     // row in place. An event for a path that is not listed does nothing.
-                    var models = from x in _models where string.Compare(x.Filename, e.FullPath, true) == 0 select x;
-                    foreach (var model in models) {
-                        model.UpdateInfo(false);
-                    }
+                    this.Dispatcher.BeginInvoke(new Action(() => {
+                        var models = from x in _models where string.Compare(x.Filename, e.FullPath, true) == 0 select x;
+                        foreach (var model in models) {
+                            model.UpdateInfo(false);
+                        }
+                    }));
                     return;
                 }
 
