@@ -1533,6 +1533,7 @@ namespace WpfLibrary.CustomControls
 				{
 					_playOrderList.Clear();
 					_models.Clear();
+					_isEdited = true;
 				}
 				else
 				{
