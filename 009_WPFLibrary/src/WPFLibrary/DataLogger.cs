@@ -68,7 +68,7 @@ namespace WPFLibrary
 				// leaves currentParms null.
 				Stop(true);
 				period = value;
-				Start(currentParms);
+				if (currentParms != null) Start(currentParms);
 			}
 		}
 		Thread logThread;
@@ -127,8 +127,7 @@ namespace WPFLibrary
 			runLogThread = false;
 			if (waitForThreads)
 			{
-				int c = 0;
-				while (logThreadRunning && (c++ < 20))
+				while ((logThread != null) && logThread.IsAlive && (logThread != Thread.CurrentThread))
 				{
 					Thread.Sleep(1000);
 				}
@@ -252,7 +251,7 @@ namespace WPFLibrary
 					// copy.
 					if (i % 2 != 0) freqs.Remove(i);
 				}
-				noOfGroups = GetNaturalPeriod(freqs);
+				if (freqs.Count > 0) noOfGroups = GetNaturalPeriod(freqs);
 			}
 
 			//  create the basic interrogation loop
@@ -281,9 +280,9 @@ namespace WPFLibrary
 			foreach (ParameterData param in omittedParms)
 			{
 				// Retry each omitted parameter at every offset below its frequency, so it lands in
-				// the first slot run where every visited slot has room. A frequency of 1 gives no
-				// retry offsets.
-				for (int i = 0; i < (param.RetrievalFrequency - 1); i++)
+				// the first slot run where every visited slot has room. A frequency of 1 gives only
+				// offset 0.
+				for (int i = 0; i < param.RetrievalFrequency; i++)
 				{
 					if (ScanAhead(listedGroups, param, i))
 					{
@@ -357,6 +356,7 @@ namespace WPFLibrary
 			bool result = true;
 			bool done = false;
 			int groupIdx = startIndex;
+			if (startIndex > (theGroups.Length - 1)) return false;
 			while (!done)
 			{
 				// A slot is full once it holds 1000 / SchedulingThreshold entries; with the
