@@ -49,9 +49,10 @@ namespace WPFLibrary
         public void Connect(GenericConnectionClass _Dev)
         {
             Port = _Dev;
-            // port is static, so every Field of every EPROMControl uses whichever connection was
-            // passed to Connect last.
+            // Rows of this control use this connection; the static port serves rows that have none.
             Field.port = Port;
+            foreach (Field row in epromRows)
+                row.devicePort = Port;
         }
         public void ViewSync()
         {
@@ -245,6 +246,10 @@ namespace WPFLibrary
                     }
                     // retrievedValue is filled first, so the setter parses the same string and the
                     // new row normally starts unhighlighted.
+                    newEntity.devicePort = Port;
+                    int dot = actualString.IndexOf('.');
+                    if (dot >= 0)
+                        newEntity.decPlaces = actualString.Length - dot - 1;
                     newEntity.Text = actualString;
                     EPROMRows.Add(newEntity);
                 }
@@ -256,9 +261,9 @@ namespace WPFLibrary
 
                     Field newEntity = new Field("?" + commandString, entry.Key, type, false);
 
-                    // Read-only rows skip this, so their decPlaces stays 0 and RetrieveFromMachine
-                    // shows their floating values with no decimals.
+                    // Read-only rows skip this and take decPlaces from their current value text.
                     SplitRangeValues(entry.Value.Range, out newEntity.min, out newEntity.max, out newEntity.decPlaces);
+                    newEntity.devicePort = Port;
                     newEntity.seedPrefix = this.seedPrefix;
                     newEntity.queryDelay = this.InterQueryDelay;
                     string actualString = entry.Value.ActualValue.TrimEnd(new char[] { ' ' });
@@ -327,6 +332,7 @@ namespace WPFLibrary
         public class Field : INotifyPropertyChanged
         {
             public static GenericConnectionClass port;
+            public GenericConnectionClass devicePort;
             public String seedPrefix;
             public String query;
             public String text;
@@ -417,11 +423,11 @@ namespace WPFLibrary
                     case NumberType.Integer:
                         // The cast truncates toward zero, so "12.7" is sent as 12. Unparseable
                         // text is sent as 0.
-                        port.SendCommand(seedPrefix + command + ((int)convertedDouble).ToString("D", CultureInfo.InvariantCulture));
+                        (devicePort ?? port).SendCommand(seedPrefix + command + ((int)convertedDouble).ToString("D", CultureInfo.InvariantCulture));
                         break;
                     case NumberType.FloatingPoint:
                         // Rounded to decPlaces: 3.14159 with decPlaces 2 is sent as "3.14".
-                        port.SendCommand(seedPrefix + command + convertedDouble.ToString("F" + decPlaces.ToString("D"), CultureInfo.InvariantCulture));
+                        (devicePort ?? port).SendCommand(seedPrefix + command + convertedDouble.ToString("F" + decPlaces.ToString("D"), CultureInfo.InvariantCulture));
                         break;
                 }
 
@@ -436,7 +442,7 @@ namespace WPFLibrary
             {
                 // GetParam writes the reply straight into the text field, skipping the setter; the
                 // Text assignment below then reformats it and raises the change notice.
-                port.GetParam(seedPrefix + query, out text);
+                (devicePort ?? port).GetParam(seedPrefix + query, out text);
                 double convertedDouble = 0.0;
                 try
                 {
