@@ -84,7 +84,7 @@ namespace WPFLibrary
                 // on-screen column order.
                 foreach (DataGridCellInfo A_CELL in DynamicDataGrid.SelectedCells)
                 {
-                    ((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].RetrieveFromMachine();
+                    if (!((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].IsReadOnly && !((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].nullFlag) ((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].RetrieveFromMachine();
                 }
             }
             else
@@ -132,10 +132,10 @@ namespace WPFLibrary
                 foreach (DataGridCellInfo A_CELL in DynamicDataGrid.SelectedCells)
                 {
                     // One line per cell. A read-only cell gives query plus text, and other cells
-                    // give command plus text, so "X=" and "5" give "X=5".
+                    // give command plus text (current state for booleans), so "X=" and "5" give "X=5".
                     if (((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].IsReadOnly)  inputString += ((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].query;
                     else inputString += ((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].command;
-                    inputString += ((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].Text;
+                    inputString += ((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].type == NumberType.Boolean ? (((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].State ? "1" : "0") : ((LookUpRow)A_CELL.Item).Fields[A_CELL.Column.DisplayIndex].Text;
                     inputString += "\r\n";
                 }
             }
@@ -302,6 +302,7 @@ namespace WPFLibrary
                 if (t == 0)
                 {
                     row = new LookUpRow();
+                    rowCheck = false;
                     field = new Field(kvp.Key, kvp.Key, NumberType.Text);
                     // Must be set before Text. The heading's min and max are both 0, so a writable
                     // heading would be clamped to "0".
@@ -343,8 +344,8 @@ namespace WPFLibrary
                         if (rowsNullable)
                         {
                             // When the entry in column nullColumnIdentifier reads nullRowString,
-                            // that field and the fields built after it become placeholders with
-                            // query "Empty" and nullFlag set, and SaveToMachine never sends them.
+                            // that field and the later fields of the same row become placeholders
+                            // with query "Empty" and nullFlag set, and SaveToMachine never sends them.
                             if (t == nullColumnIdentifier | rowCheck)
                             {
                                 if (t == nullColumnIdentifier)
@@ -565,13 +566,13 @@ namespace WPFLibrary
                         if (refinedValue > max)
                         {
                             refinedValue = max;
-                            text = max.ToString();
+                            text = max.ToString(CultureInfo.InvariantCulture);
                         }
 
                         if (refinedValue < min)
                         {
                             refinedValue = min;
-                            text = min.ToString();
+                            text = min.ToString(CultureInfo.InvariantCulture);
                         }
                     }
 
