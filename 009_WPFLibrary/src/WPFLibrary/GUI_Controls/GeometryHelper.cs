@@ -41,16 +41,12 @@ namespace WPFLibrary.GUI_Controls {
             if (strokeThicknessBottom < double.Epsilon)
                 strokeThicknessBottom = 0;
 
-            // Shorter side over longer side, always in (0, 1] for a non-empty rect; e.g. 100 x 50
-            // gives 0.5. Each corner box is shifted outward by this amount.
-            double rad = baseRect.Height < baseRect.Width ? baseRect.Height / baseRect.Width : baseRect.Width / baseRect.Height;
-            
             // Each box's size is the arc's radii, the corner radius minus the half borders of the
             // two adjoining sides, never below 0.
-            Rect rectTopLeftCorner = new Rect(baseRect.Location.X - rad,baseRect.Location.Y - rad,Math.Max(0, cornerRadius.TopLeft - strokeThicknessLeft),Math.Max(0, cornerRadius.TopLeft - strokeThicknessTop));
-            Rect rectTopRightCorner = new Rect(baseRect.Location.X + baseRect.Width - cornerRadius.TopRight + strokeThicknessRight + rad,baseRect.Location.Y - rad,Math.Max(0, cornerRadius.TopRight - strokeThicknessRight),Math.Max(0, cornerRadius.TopRight - strokeThicknessTop));
-            Rect rectBottomRightCorner = new Rect(baseRect.Location.X + baseRect.Width - cornerRadius.BottomRight + strokeThicknessRight + rad,baseRect.Location.Y + baseRect.Height - cornerRadius.BottomRight + strokeThicknessBottom + rad,Math.Max(0,cornerRadius.BottomRight - strokeThicknessRight),Math.Max(0, cornerRadius.BottomRight - strokeThicknessBottom));
-            Rect rectBottomLeftCorner = new Rect(baseRect.Location.X - rad,baseRect.Location.Y + baseRect.Height - cornerRadius.BottomLeft + strokeThicknessBottom + rad,Math.Max(0, cornerRadius.BottomLeft - strokeThicknessLeft),Math.Max(0, cornerRadius.BottomLeft - strokeThicknessBottom));
+            Rect rectTopLeftCorner = new Rect(baseRect.Location.X,baseRect.Location.Y,Math.Max(0, cornerRadius.TopLeft - strokeThicknessLeft),Math.Max(0, cornerRadius.TopLeft - strokeThicknessTop));
+            Rect rectTopRightCorner = new Rect(baseRect.Location.X + baseRect.Width - cornerRadius.TopRight + strokeThicknessRight,baseRect.Location.Y,Math.Max(0, cornerRadius.TopRight - strokeThicknessRight),Math.Max(0, cornerRadius.TopRight - strokeThicknessTop));
+            Rect rectBottomRightCorner = new Rect(baseRect.Location.X + baseRect.Width - cornerRadius.BottomRight + strokeThicknessRight,baseRect.Location.Y + baseRect.Height - cornerRadius.BottomRight + strokeThicknessBottom,Math.Max(0,cornerRadius.BottomRight - strokeThicknessRight),Math.Max(0, cornerRadius.BottomRight - strokeThicknessBottom));
+            Rect rectBottomLeftCorner = new Rect(baseRect.Location.X,baseRect.Location.Y + baseRect.Height - cornerRadius.BottomLeft + strokeThicknessBottom,Math.Max(0, cornerRadius.BottomLeft - strokeThicknessLeft),Math.Max(0, cornerRadius.BottomLeft - strokeThicknessBottom));
 
             // If the top arcs overlap, the width is split between them in proportion to their
             // widths; e.g. widths 30 and 10 on a width of 20 give 15 and 5.
