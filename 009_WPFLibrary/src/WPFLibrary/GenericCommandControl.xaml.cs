@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -377,7 +378,10 @@ namespace WPFLibrary
                 {
                     // Ctrl is pressed
                     if (e.Key == Key.V)
+                    {
                         MenuItem_Click_Paste(this, new RoutedEventArgs());
+                        e.Handled = true;
+                    }
                 }
             }
             else
@@ -429,7 +433,7 @@ namespace WPFLibrary
                             previousCommandIndex = previousCommands.Count - 1;
 
                             // The device reply may echo the password; it is masked before display.
-                            if (thisReply.Contains(nextCommand))
+                            if (nextCommand.Length > 0 && thisReply.Contains(nextCommand))
                                 thisReply = thisReply.Replace(nextCommand, "**********");
 
                             theReply = thisReply;
@@ -676,9 +680,9 @@ namespace WPFLibrary
                     // Look for the command
                     string _remainingString = command.TrimStart(new Char[] { '?' });
                     // The root matches every line. Deeper levels match lines whose path, without
-                    // its leading '?', starts with this module's Path. The child string drops that
-                    // Path and its ':'.
-                    if ((_remainingString.StartsWith(module.Path)) || (module.Path == "Root"))
+                    // its leading '?', starts with this module's Path followed by ':'. The child
+                    // string drops that Path and its ':'.
+                    if ((_remainingString.StartsWith(module.Path + ":")) || (module.Path == "Root"))
                     {
 
                         string _childString;
@@ -735,7 +739,7 @@ namespace WPFLibrary
                                         // Path keeps the raw bracketed segment, e.g. "CH[4]=", so
                                         // child lines still prefix-match. Name and CommandPath use
                                         // the index.
-                                        m.Path = module.Path + ":" + moduleBreakdown[0];
+                                        m.Path = module.Path == "Root" ? moduleBreakdown[0] : module.Path + ":" + moduleBreakdown[0];
 
                                         // Cope with the exceptional case where an index, rather than a name, is returned
                                         // by the path.
@@ -744,7 +748,7 @@ namespace WPFLibrary
                                             m.CommandPath = module.CommandPath + m.Name.TrimStart(new Char[] { 'B', 'I', 'T' });
                                         }
                                         else
-                                            m.CommandPath = module.CommandPath + ":" + m.Name;
+                                            m.CommandPath = module.Path == "Root" ? m.Name : module.CommandPath + ":" + m.Name;
 
                                         if (_isCommand)
                                         {
@@ -842,7 +846,7 @@ namespace WPFLibrary
 
             // Assign the min and max values from the strings.
 
-            if (double.TryParse(token[2], out double i))
+            if (double.TryParse(token[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double i))
                 _max = i;
             else
             {
@@ -852,7 +856,7 @@ namespace WPFLibrary
                     _max = double.PositiveInfinity;
             }
 
-            if (double.TryParse(token[3], out i))
+            if (double.TryParse(token[3], NumberStyles.Float, CultureInfo.InvariantCulture, out i))
                 _min = i;
             else
             {
@@ -936,9 +940,10 @@ namespace WPFLibrary
 
         private void MenuItem_Click_Paste(object sender, RoutedEventArgs e)
         {
-            // Replaces the whole command rather than inserting at the caret. Ctrl+V is not marked
-            // handled, so the TextBox pastes as well.
+            // Replaces the whole command rather than inserting at the caret. Ctrl+V is marked
+            // handled, so the TextBox does not paste as well; the line is redrawn here.
             nextCommand = System.Windows.Clipboard.GetText();
+            DrawDisplay();
         }
 
 
