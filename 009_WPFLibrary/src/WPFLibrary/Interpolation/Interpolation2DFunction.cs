@@ -289,10 +289,9 @@ namespace WPFLibrary.Interpolation
 						int last = 0;
 						int numberPointsForInterpolation = 0;
 
-						// GetUpperBound(0) is the last index (Length - 1), so this scale holds
-						// every normalized power row except the last one.
-						double[] wavelengthScale = new double[normalizedData.GetUpperBound(0)];
-						for (int logicalWavelength = 0; logicalWavelength < normalizedData.GetUpperBound(0); logicalWavelength++)
+						// This scale holds every normalized power row, including the last one.
+						double[] wavelengthScale = new double[normalizedData.GetLength(0)];
+						for (int logicalWavelength = 0; logicalWavelength < normalizedData.GetLength(0); logicalWavelength++)
 						{
 							wavelengthScale[logicalWavelength] = normalizedData[logicalWavelength, i];
 						}
