@@ -358,6 +358,10 @@ namespace WPFLibrary.Production_Controls
                     wr.Close();
                     this.DataRunning = false;
                 }
+                catch (ObjectDisposedException)
+                {
+                    // The writer was already closed after a failed line write; the footer is skipped.
+                }
 
                 wr.Close();
                 this.DataRunning = false;
