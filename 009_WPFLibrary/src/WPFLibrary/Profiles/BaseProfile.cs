@@ -110,7 +110,7 @@ namespace WPFLibrary.Profiles
         public bool Priority
         {
             get { return priority; }
-            set { if (ProfileHasPriorityName()) priority = true; }
+            set { priority = value && ProfileHasPriorityName(); }
         } public bool priority = false;
 
         [Description("The date and time the Profile was created by the Profile Manager tool.")]
@@ -131,7 +131,7 @@ namespace WPFLibrary.Profiles
         public StorageFormats StorageFormat
         {
             get { return storageFormat; }
-            set { storageFormat = StorageFormats.HDF5; }
+            set { storageFormat = value; }
         }
         private StorageFormats storageFormat = StorageFormats.HDF5;
 
