@@ -149,7 +149,7 @@ namespace WPFLibrary.Profiles
         private string wavelengthCalibrationFilePath;
 
         /// <summary>
-        /// Serialized as an XML array. It is neither copied by Clone nor compared by the equality
+        /// Serialized as an XML array. It is copied by Clone but not compared by the equality
         /// operators.
         /// </summary>
         [Browsable(false)]
@@ -255,9 +255,9 @@ namespace WPFLibrary.Profiles
         /// </summary>
         public MacallanProfile Clone()
         {
-            // Hides BaseProfile.Clone and copies the base settings plus three paths. Other fields
-            // of this type, such as the calibration, EEPROM, pump and record settings and
-            // SupportedDevices, are null or zero in the copy.
+            // Hides BaseProfile.Clone and copies the base settings plus the fields of this type,
+            // including the calibration, EEPROM, pump and record settings and
+            // SupportedDevices.
             MacallanProfile copy = new MacallanProfile();
             copy.DateOfCreation = DateOfCreation;
             copy.Priority = Priority;
@@ -288,6 +288,18 @@ namespace WPFLibrary.Profiles
             copy.productionFilePath = productionFilePath;
             copy.upgradeFilePath = upgradeFilePath;
             copy.upgradeSeedFilePath = upgradeSeedFilePath;
+            copy.aomCalibrationFilePath = aomCalibrationFilePath;
+            copy.upgradeBootLoaderFilePath = upgradeBootLoaderFilePath;
+            copy.upgradeSeedBootLoaderFilePath = upgradeSeedBootLoaderFilePath;
+            copy.recordFilePath = recordFilePath;
+            copy.productionPumpStartCurrent = productionPumpStartCurrent;
+            copy.productionPumpEndCurrent = productionPumpEndCurrent;
+            copy.productionPumpCurrentIncrements = productionPumpCurrentIncrements;
+            copy.productionPumpCurrentInterval = productionPumpCurrentInterval;
+            copy.eepromFilePath = eepromFilePath;
+            copy.pumpMapFilePath = pumpMapFilePath;
+            copy.wavelengthCalibrationFilePath = wavelengthCalibrationFilePath;
+            copy.supportedDevices = supportedDevices == null ? null : (CommsLibrary.DeviceType[])supportedDevices.Clone();
             return copy;
         }
         #endregion
