@@ -193,10 +193,10 @@ namespace WPFLibrary.SDCard
 
                     FileNode resultedNode = new FileNode();
 
-                    string[] split = str.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] split = str.Split(new char[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries);
 
-                    // Expected form is TYPE yyyy-MM-dd HH:mm:ss SIZE NAME, so a name containing
-                    // spaces yields more than five fields.
+                    // Expected form is TYPE yyyy-MM-dd HH:mm:ss SIZE NAME. The split stops at five
+                    // fields, so a name containing spaces stays whole; shorter lines are skipped.
                     if (split.Length == 5)
                     {
                         // Compared case-sensitively: only exactly DIR makes a folder.
@@ -223,7 +223,14 @@ namespace WPFLibrary.SDCard
                         }
 
 
-                        resultedNode.LastModified = new DateTime(year, month, day, hour, minute, second);
+                        try
+                        {
+                            resultedNode.LastModified = new DateTime(year, month, day, hour, minute, second);
+                        }
+                        catch (ArgumentOutOfRangeException)
+                        {
+                            resultedNode.LastModified = new DateTime(2000, 1, 1);
+                        }
                         // Thousands separators are removed, so "1,024" becomes 1024; an unparsable
                         // size gives 0.
                         string size = split[3].ToString().Replace(",", "");
@@ -234,6 +241,8 @@ namespace WPFLibrary.SDCard
                         resultedNode.Name = split[4];
                         resultedNode.Path = node.Path;
                     }
+                    else
+                        continue;
 
                     if (resultedNode.NodeType == NodeTypes.Folder)
                     {
