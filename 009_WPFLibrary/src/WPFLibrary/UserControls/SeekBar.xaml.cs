@@ -31,6 +31,9 @@ namespace WpfLibrary.UserControls {
             set {
                 if (value > 0) {
                     _maxValue = value;
+                    if (_value > _maxValue) {
+                        _value = _maxValue;
+                    }
                     Drawbar();
                 }
             }
