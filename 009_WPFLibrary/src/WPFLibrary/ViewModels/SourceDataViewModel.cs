@@ -600,13 +600,14 @@ namespace WpfLibrary.ViewModels
               {
                 // SaveList writes a space after every value, so N values split into N + 1 parts
                 // with an empty last one. TryParse fails on that part and it is skipped. A string
-                // with fewer parts than WaveWidth is ignored and the envelope stays flat.
+                // with fewer parts than WaveWidth is ignored and the envelope stays flat. Values
+                // past WaveWidth are dropped.
                 var values = envelopeValues.Split(' ');
                 if (values.Length >= UserControls.WaveControl.Config.WaveWidth)
                 {
                   var envelope = 0.0f;
                   var setEnvelope = (from num in Enumerable.Repeat<float>(1.0f, UserControls.WaveControl.Config.WaveWidth) select num).ToArray<float>();
-                  for (int i = 0; i < values.Length; i++)
+                  for (int i = 0; i < values.Length && i < setEnvelope.Length; i++)
                   {
                     if (float.TryParse(values[i], out envelope))
                     {
@@ -876,7 +877,7 @@ namespace WpfLibrary.ViewModels
               var isEdited = false;
               for (int i = 0; i < _backupIndex; i++)
               {
-                if (_backupDatas[i].Models.Contains(model))
+                if (_backupDatas[i].Models != null && _backupDatas[i].Models.Contains(model))
                 {
                   isEdited = true;
                   break;
@@ -906,7 +907,7 @@ namespace WpfLibrary.ViewModels
                 var isEdited = false;
                 for (int j = 0; j < _backupIndex; j++)
                 {
-                  if (_backupDatas[j].Models.Contains(model))
+                  if (_backupDatas[j].Models != null && _backupDatas[j].Models.Contains(model))
                   {
                     isEdited = true;
                     break;
@@ -945,7 +946,7 @@ namespace WpfLibrary.ViewModels
                 var isEdited = false;
                 for (int j = 0; j < _backupIndex; j++)
                 {
-                  if (_backupDatas[j].Models.Contains(model))
+                  if (_backupDatas[j].Models != null && _backupDatas[j].Models.Contains(model))
                   {
                     isEdited = true;
                     break;
@@ -967,7 +968,7 @@ namespace WpfLibrary.ViewModels
               var isEdited = false;
               for (int i = 0; i < _backupIndex; i++)
               {
-                if (_backupDatas[i].Models.Contains(_backupDatas[_backupIndex].Models[0]))
+                if (_backupDatas[i].Models != null && _backupDatas[i].Models.Contains(_backupDatas[_backupIndex].Models[0]))
                 {
                   isEdited = true;
                   break;
