@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace AOMInterpolationLibrary
 {
@@ -88,7 +89,7 @@ namespace AOMInterpolationLibrary
                         for (int i = 0; i < rawCalibrationData.GetLength(1); i++)
                         {
                             double data = 0;
-                            if (double.TryParse(col[i], out data) == false)
+                            if (double.TryParse(col[i], NumberStyles.Float, CultureInfo.InvariantCulture, out data) == false)
                             {
                                 powerRegionFailure = "Invalid data in "+ powerTableDelimiter +" region of " + filename + " at row " + (row+1).ToString();
                                 powerRegionIsGood = false;
@@ -145,13 +146,13 @@ namespace AOMInterpolationLibrary
                         if (col.Length == FreqTableColumns)
                         {
                             double wavelength = 0, freq = 0;
-                            if (double.TryParse(col[0], out wavelength) == false)
+                            if (double.TryParse(col[0], NumberStyles.Float, CultureInfo.InvariantCulture, out wavelength) == false)
                             {
                                 frequencyRegionFailure = "Invalid data in " + freqTableDelimiter + " region of " + filename + "at line " + (row + 1).ToString();
                                 frequencyRegionIsGood = false;
                                 break;
                             }
-                            if (double.TryParse(col[1], out freq) == false)
+                            if (double.TryParse(col[1], NumberStyles.Float, CultureInfo.InvariantCulture, out freq) == false)
                             {
                                 frequencyRegionFailure = "Invalid data in " + freqTableDelimiter + " region of " + filename + "at line " + (row + 1).ToString();
                                 frequencyRegionIsGood = false;
@@ -224,8 +225,8 @@ namespace AOMInterpolationLibrary
            try {
                outputFrequency = rawFreqCalibrationData[wavelength];
            } catch { }
-           outputCommand = outputCommand + outputFrequency.ToString("F3") + "D";
-           outputCommand = outputCommand + outputValue.ToString("F2");
+           outputCommand = outputCommand + outputFrequency.ToString("F3", CultureInfo.InvariantCulture) + "D";
+           outputCommand = outputCommand + outputValue.ToString("F2", CultureInfo.InvariantCulture);
            return outputCommand; 
         }
 
