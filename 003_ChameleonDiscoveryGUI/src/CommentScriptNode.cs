@@ -80,7 +80,9 @@ namespace ChameleonDiscoveryGUI
                 output.Dispose();
             }
             catch
-            { }
+            {
+                throw;
+            }
         }
     }
 }

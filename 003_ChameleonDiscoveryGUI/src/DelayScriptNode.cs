@@ -111,7 +111,9 @@ namespace ChameleonDiscoveryGUI
                 output.Dispose();
             }
             catch
-            { }
+            {
+                throw;
+            }
         }
     }
 }
