@@ -231,6 +231,7 @@ namespace ChameleonDiscoveryGUI
                 port.SendCommand("GDDCURVE=" + CurvesListBox.SelectedIndex.ToString());
                 PopulateCurvePoints(CurvesListBox.SelectedIndex);
                 CurveNameChecker();
+                oldCurveSelection = CurvesListBox.SelectedIndex;
             }
 
         }
@@ -755,7 +756,7 @@ namespace ChameleonDiscoveryGUI
                 maxGDDSeries.Append(i, gdd);
                 localMaxGDDCopy.Add(i, gdd);
             }
-            CurvePointsLimiter();
+            Dispatcher.Invoke(new Action(CurvePointsLimiter));
         }
 
         /// <summary>
