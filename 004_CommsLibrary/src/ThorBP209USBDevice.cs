@@ -49,7 +49,7 @@ namespace CommsLibrary
         }
 
         /// <summary>
-        /// Keeps its previous value when an unknown serial is assigned, while Connected and
+        /// Takes an unknown serial as well, so Open matches no other unit, while Connected and
         /// DeviceInstance are reset.
         /// </summary>
         string deviceName = "";
@@ -68,6 +68,7 @@ namespace CommsLibrary
                 }
                 else
                 {
+                    deviceName = value;
                     DeviceInstance = 0;
                     Connected = false;
                 }
