@@ -4,6 +4,7 @@ using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Globalization;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -390,7 +391,7 @@ namespace CommsLibrary
 			string value;
 
 			bool ok = GetParam(query, out value);
-			float.TryParse(value, out param);
+			float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out param);
 
 			return ok;
 		}
