@@ -537,6 +537,7 @@ namespace WPFLibrary
                 else
                 {
                     textToAdd = portPrompt + nextCommand;
+                    passwordEntryInProgress = false;
                 }
             }
 
