@@ -69,6 +69,9 @@ namespace WPFLibrary
         {
             Port = _Dev;
             Field.port = Port;
+            foreach (LookUpRow row in LookUpRows)
+                foreach (Field field in row.Fields)
+                    field.devicePort = Port;
         }
 
         public void ViewSync()
@@ -99,6 +102,9 @@ namespace WPFLibrary
                     // grid shows the new rows only after ViewSync or a new list.
                     LookUpRows.Clear();
                     PopulateLookUpRows(lookupImage);
+                    foreach (LookUpRow row in LookUpRows)
+                        foreach (Field field in row.Fields)
+                            field.devicePort = Port;
                 }
             }
         }
@@ -516,10 +522,10 @@ namespace WPFLibrary
         public class Field : INotifyPropertyChanged
         {
             /// <summary>
-            /// Static, so every Field of every control uses the port given to the most recent
-            /// Connect call.
+            /// Serves fields that have no devicePort; the most recent Connect call sets it.
             /// </summary>
             public static GenericConnectionClass port;
+            public GenericConnectionClass devicePort;
             public string seedPrefix;
             public string query;
             public string text;
@@ -658,15 +664,15 @@ namespace WPFLibrary
                     {
                         case ExtendedSpotShifterControl.NumberType.Integer:
                             // The cast truncates toward zero, so 12.7 is sent as 12.
-                            port.SendCommand(seedPrefix + command + ((int)attempt).ToString("D", CultureInfo.InvariantCulture));
+                            (devicePort ?? port).SendCommand(seedPrefix + command + ((int)attempt).ToString("D", CultureInfo.InvariantCulture));
 
                             break;
                         case ExtendedSpotShifterControl.NumberType.FloatingPoint:
                             // Two decimals, so 3.14159 is sent as 3.14.
-                            port.SendCommand(seedPrefix + command + attempt.ToString("F2", CultureInfo.InvariantCulture));
+                            (devicePort ?? port).SendCommand(seedPrefix + command + attempt.ToString("F2", CultureInfo.InvariantCulture));
                             break;
                         case ExtendedSpotShifterControl.NumberType.Boolean:
-                            port.SendCommand(seedPrefix + command + (state == true ? "1" : "0"));
+                            (devicePort ?? port).SendCommand(seedPrefix + command + (state == true ? "1" : "0"));
                             break;
                         // Text fields send nothing but still wait and re-read.
                         default: break;
@@ -684,7 +690,7 @@ namespace WPFLibrary
                 // The reply goes straight into the backing field, which raises no notice.
                 // Assigning it through Text reruns clamping and highlighting and notifies the
                 // grid.
-                port.GetParam(seedPrefix + query, out text);
+                (devicePort ?? port).GetParam(seedPrefix + query, out text);
                 Text = text;
             }
 
