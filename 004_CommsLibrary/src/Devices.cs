@@ -492,9 +492,7 @@ namespace CommsLibrary
         /// <param name="param"></param>
         public override bool GetParam(string function, out int param)
         {
-            // NaN is the value reported if ReadPower fails, and casting NaN to int gives an
-            // unspecified integer, so this overload can return a meaningless number alongside
-            // true.
+            bool success = false;
             float fParam = float.NaN;
             param = 0;
 
@@ -502,20 +500,19 @@ namespace CommsLibrary
             switch (function)
             {
                 case "ReadPower":
-                    ReadPower(out fParam);
+                    success = ReadPower(out fParam);
                     param = (int)fParam;
                     LastReply = System.DateTime.Now;
                     break;
 
                 case "ReadWavelength":
-                    ReadWavelength(out fParam);
+                    success = ReadWavelength(out fParam);
                     param = (int)fParam;
                     LastReply = System.DateTime.Now;
                     break;
             }
-            // Always true, even for an unknown function name or a failed read; only the float
-            // overload passes success through.
-            return true;
+            // False for an unknown function name or a failed read, as in the float overload.
+            return success;
         }
 
 
@@ -555,26 +552,27 @@ namespace CommsLibrary
         /// <param name="param"></param>
         public override bool GetParam(string function, out string param)
         {
+            bool success = false;
             float fParam = float.NaN;
-            // An unknown function name returns an empty string with true.
+            // An unknown function name returns an empty string with false.
             param = "";
             LastQuery = System.DateTime.Now;
             switch (function)
             {
                 case "ReadPower":
-                    ReadPower(out fParam);
+                    success = ReadPower(out fParam);
                     // A failed read is formatted as zero, since ReadPower writes 0 on failure.
                     param = fParam.ToString();
                     LastReply = System.DateTime.Now;
                     break;
 
                 case "ReadWavelength":
-                    ReadWavelength(out fParam);
+                    success = ReadWavelength(out fParam);
                     param = fParam.ToString();
                     LastReply = System.DateTime.Now;
                     break;
             }
-            return true;
+            return success;
         }
         #endregion
 
