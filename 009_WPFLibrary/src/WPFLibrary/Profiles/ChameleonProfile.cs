@@ -184,9 +184,8 @@ namespace WPFLibrary.Profiles
         }
 
         /// <summary>
-        /// Copies the same fields that == compares, so a fresh clone compares equal to its source.
-        /// The IP address, record, EEPROM, bootloader and head paths, presets and supported devices
-        /// keep their defaults in the clone.
+        /// Copies the fields that == compares, so a fresh clone compares equal to its source, and
+        /// the IP address, record, EEPROM, bootloader and head paths, presets and supported devices.
         /// </summary>
         public ChameleonProfile Clone()
         {
@@ -218,6 +217,17 @@ namespace WPFLibrary.Profiles
 
             newProfile.productionFilePath = productionFilePath;
             newProfile.upgradeFilePath = upgradeFilePath;
+            newProfile.lastConnectedIPAddress = lastConnectedIPAddress;
+            newProfile.upgradeBootLoaderFilePath = upgradeBootLoaderFilePath;
+            newProfile.upgradeHeadFilePath = upgradeHeadFilePath;
+            newProfile.recordFilePath = recordFilePath;
+            newProfile.eepromFilePath = eepromFilePath;
+            newProfile.presetValue1 = presetValue1;
+            newProfile.presetValue2 = presetValue2;
+            newProfile.presetValue3 = presetValue3;
+            newProfile.presetValue4 = presetValue4;
+            newProfile.presetValue5 = presetValue5;
+            newProfile.supportedDevices = supportedDevices == null ? null : (DeviceType[])supportedDevices.Clone();
             return newProfile;
         }
     }

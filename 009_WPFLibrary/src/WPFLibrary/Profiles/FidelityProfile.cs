@@ -16,8 +16,8 @@ namespace WPFLibrary.Profiles
         #region Variable Declaration
 
         /// <summary>
-        /// Kept alongside the serial port settings inherited from BaseProfile. It is neither copied
-        /// by Clone nor compared by ==.
+        /// Kept alongside the serial port settings inherited from BaseProfile. It is copied by
+        /// Clone but not compared by ==.
         /// </summary>
         [Description("The last IP address to successfully connect."), Browsable(false)]
         public string LastConnectedIPAddress
@@ -84,7 +84,7 @@ namespace WPFLibrary.Profiles
         private string eepromFilePath;
 
         /// <summary>
-        /// Serialized as an XML array. It is neither copied by Clone nor compared by the equality
+        /// Serialized as an XML array. It is copied by Clone but not compared by the equality
         /// operators.
         /// </summary>
         [Browsable(false)]
@@ -178,8 +178,8 @@ namespace WPFLibrary.Profiles
         /// </summary>
         public FidelityProfile Clone()
         {
-            // Hides BaseProfile.Clone. The IP address, boot loader paths, record and EEPROM paths
-            // and SupportedDevices are not copied and stay null in the copy.
+            // Hides BaseProfile.Clone and also copies the IP address, boot loader paths, record
+            // and EEPROM paths and SupportedDevices.
             FidelityProfile copy = new FidelityProfile();
             copy.DateOfCreation = DateOfCreation;
             copy.Priority = Priority;
@@ -210,6 +210,12 @@ namespace WPFLibrary.Profiles
             copy.productionFilePath = productionFilePath;
             copy.upgradeFilePath = upgradeFilePath;
             copy.upgradeSeedFilePath = upgradeSeedFilePath;
+            copy.lastConnectedIPAddress = lastConnectedIPAddress;
+            copy.upgradeBootLoaderFilePath = upgradeBootLoaderFilePath;
+            copy.upgradeSeedBootLoaderFilePath = upgradeSeedBootLoaderFilePath;
+            copy.recordFilePath = recordFilePath;
+            copy.eepromFilePath = eepromFilePath;
+            copy.supportedDevices = supportedDevices == null ? null : (CommsLibrary.DeviceType[])supportedDevices.Clone();
             return copy;
         }
         #endregion
@@ -225,8 +231,8 @@ namespace WPFLibrary.Profiles
          #region Variable Declaration
 
          /// <summary>
-         /// Kept alongside the serial port settings inherited from BaseProfile. It is neither
-         /// copied by Clone nor compared by ==.
+         /// Kept alongside the serial port settings inherited from BaseProfile. It is copied by
+         /// Clone but not compared by ==.
          /// </summary>
          [Description("The last IP address to successfully connect."), Browsable(false)]
          public string LastConnectedIPAddress
@@ -293,7 +299,7 @@ namespace WPFLibrary.Profiles
          private string eepromFilePath;
          
          /// <summary>
-         /// Serialized as an XML array. It is neither copied by Clone nor compared by the equality
+         /// Serialized as an XML array. It is copied by Clone but not compared by the equality
          /// operators.
          /// </summary>
          [Browsable(false)]
@@ -387,8 +393,8 @@ namespace WPFLibrary.Profiles
         /// </summary>
         public ElementsProfile Clone()
         {
-            // Hides BaseProfile.Clone. The IP address, boot loader paths, record and EEPROM paths
-            // and SupportedDevices stay null in the copy.
+            // Hides BaseProfile.Clone and also copies the IP address, boot loader paths, record
+            // and EEPROM paths and SupportedDevices.
             ElementsProfile copy = new ElementsProfile();
             copy.DateOfCreation = DateOfCreation;
             copy.Priority = Priority;
@@ -419,6 +425,12 @@ namespace WPFLibrary.Profiles
             copy.productionFilePath = productionFilePath;
             copy.upgradeFilePath = upgradeFilePath;
             copy.upgradeSeedFilePath = upgradeSeedFilePath;
+            copy.lastConnectedIPAddress = lastConnectedIPAddress;
+            copy.upgradeBootLoaderFilePath = upgradeBootLoaderFilePath;
+            copy.upgradeSeedBootLoaderFilePath = upgradeSeedBootLoaderFilePath;
+            copy.recordFilePath = recordFilePath;
+            copy.eepromFilePath = eepromFilePath;
+            copy.supportedDevices = supportedDevices == null ? null : (CommsLibrary.DeviceType[])supportedDevices.Clone();
             return copy;
         }
         #endregion
