@@ -833,6 +833,8 @@ namespace WpfLibrary.CustomControls
                 SelectWithUpdate(filenames);
             } catch (IOException e) {
                 MessageBox.Show(e.Message);
+            } catch (UnauthorizedAccessException e) {
+                MessageBox.Show(e.Message);
             }
 
             SetWatcher();
