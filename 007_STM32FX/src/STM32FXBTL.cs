@@ -226,7 +226,6 @@ namespace STM32FX
         {
             SerialProtocol serial = new SerialProtocol(appPort, baudRate);           // Open serial applicaiton serial port
             string sReceived = String.Empty;
-            Int64 receivedByteCnt = 0;
             UInt32 cnt = 0;
 
             // If APP port is different baud rate, first send boot command at an application baud rate
@@ -321,7 +320,7 @@ namespace STM32FX
         {
             SerialProtocol serial = null;                       // BTL port serial port
             string sReceived = String.Empty;
-            Int64 receivedByteCnt = 0;
+            Int64 opTime = 0;
             UInt32 cnt = 0;
 
             try
@@ -363,7 +362,7 @@ namespace STM32FX
                 bool success = false;
                 do
                 {
-                    success = serial.Transfer("?PMSG", out sReceived, out receivedByteCnt);
+                    success = serial.Transfer("?PMSG", out sReceived, out opTime);
                 } while (!success && cnt++ < 20);
 
                 serial.Disconnect();
@@ -389,7 +388,7 @@ namespace STM32FX
         {
             SerialProtocol serial = null;       // BTL port serial port
             string sReceived = String.Empty;
-            Int64 receivedByteCnt = 0;
+            Int64 opTime = 0;
 
             try
             {
@@ -409,7 +408,7 @@ namespace STM32FX
             serial.Timeout = BTL_FLASH_ERASE_PERIOD;
             try
             {
-                serial.Transfer(BTL_DELETE_APP_CMD, out sReceived, out receivedByteCnt);
+                serial.Transfer(BTL_DELETE_APP_CMD, out sReceived, out opTime);
                 serial.Disconnect();
             }
             catch (Exception e)
@@ -431,7 +430,7 @@ namespace STM32FX
             SerialProtocol serial = null;       // BTL port serial port
             StreamReader fileStream = null;     // Stream to open HEX file for reading
             string sReceived = String.Empty;    // String received on serial port
-            Int64 receivedByteCnt = 0;
+            Int64 opTime = 0;
 
             // The static counter is reset so that it counts only the records sent in this run. It
             // is a class-wide value, shared by all callers.
@@ -454,7 +453,7 @@ namespace STM32FX
             {
                 // Writes are unlocked before any record is sent. The matching lock is sent after
                 // the last record.
-                serial.Transfer(BTL_UNLOCK_CMD, out sReceived, out receivedByteCnt);
+                serial.Transfer(BTL_UNLOCK_CMD, out sReceived, out opTime);
             }
             catch (Exception e)
             {
@@ -478,7 +477,7 @@ namespace STM32FX
                 sReceived = String.Empty;                                   // Empty Received data buffer
                 int errorCnt = 0;                                           // Note how many errors made
                 bool success = false;
-                int i = 0;                                                  // Record type (unused)
+                int recordType = 0;                                         // Unused
 
                 byte[] eipData = new byte[0xFF];                            // Unused
                 byte[] rAddress = new byte[2];                              // Unused
@@ -497,7 +496,7 @@ namespace STM32FX
                     // Each line is checked locally before it is sent. A bad checksum or bad hex
                     // stops the transfer before that line reaches the device, and a parse
                     // exception also returns false.
-                    if (!dec.ParseHEXRecord(sRecord, out rAddress, out i, out eipData)) return false;
+                    if (!dec.ParseHEXRecord(sRecord, out rAddress, out recordType, out eipData)) return false;
                 }
                 catch (Exception e)
                 {
@@ -516,7 +515,7 @@ namespace STM32FX
                     {
                         // The raw HEX line is sent unchanged behind the write prefix, and the
                         // bootloader checks and stores it itself.
-                        success = serial.Transfer(BTL_WRITE_CMD + sRecord, out sReceived, out receivedByteCnt);
+                        success = serial.Transfer(BTL_WRITE_CMD + sRecord, out sReceived, out opTime);
                         if (displaySR)
                         {
                             if (success) Console.Write(".");
@@ -540,7 +539,7 @@ namespace STM32FX
             {
                 // Flash writes are locked again only after every line, including the End of File
                 // record, has been accepted.
-                serial.Transfer(BTL_LOCK_CMD, out sReceived, out receivedByteCnt);
+                serial.Transfer(BTL_LOCK_CMD, out sReceived, out opTime);
                 serial.Disconnect();
             }
             catch (Exception e)
@@ -563,7 +562,7 @@ namespace STM32FX
         {
             SerialProtocol serial = null;       // Serial port
             string sReceived = String.Empty;    // String received on serial port
-            Int64 receivedByteCnt = 0;          // Amount of characters waiting in serial port
+            Int64 opTime = 0;                   // Duration of the last transfer
             float sv = 0;                       // software version of target application
 
             try
@@ -572,7 +571,7 @@ namespace STM32FX
                 if (!serial.Connect()) return false;
 
                 // Get SW Version
-                serial.Transfer("?SYS:SV", out sReceived, out receivedByteCnt);
+                serial.Transfer("?SYS:SV", out sReceived, out opTime);
                 serial.Disconnect();
 
                 // The invariant culture makes "1.5" parse the same way on every system locale. A
