@@ -172,13 +172,13 @@ namespace CommsLibrary
                             {
                                 try
                                 {
-                                    ushort TerminalResponseCode;
-                                    double ActualDrumSpeed;
+                                    ushort sampleCount;
+                                    double sampleResolution;
                                     double checkSpeed = 0;
                                     int cnt = 0;
 
                                     // Default settings
-                                    bp2Device.set_drum_speed_ex(10, out TerminalResponseCode, out ActualDrumSpeed);
+                                    bp2Device.set_drum_speed_ex(10, out sampleCount, out sampleResolution);
                                     // This polls at most 20 times, 100 ms apart (about 2 s), until
                                     // the reported speed truncates to 10; setup then goes on
                                     // whether or not that speed was reached.
@@ -286,8 +286,8 @@ namespace CommsLibrary
 
             while (ThreadRunning)
             {
-                double actualBinSize;
-                float exp;
+                double power;
+                float powerWindowSaturation;
 
                 int i = 0;
                 if (bp2Device != null)
@@ -296,7 +296,7 @@ namespace CommsLibrary
                     {
                         // A nonzero return skips this pass and polling continues; only an
                         // exception marks the unit disconnected and stops the loop.
-                        if (bp2Device.get_slit_scan_data(slitData, calculationData, out actualBinSize, out exp, null) == 0)
+                        if (bp2Device.get_slit_scan_data(slitData, calculationData, out power, out powerWindowSaturation, null) == 0)
                         {
                             // Calculation entry 0 feeds the X values and entry 1 feeds the Y
                             // values.
