@@ -154,14 +154,14 @@ public class USB2000SpectrometerDevice : Device
         double[] spectrum = null, wavelength = null;
         bool done = false;
         double maximum = 2500, minimum = 500;
-        string deviceName = "";
+        string modelName = "";
         lastAcquisitionOk = false;
 
         if (IsOpen)
         {
             try
             {
-                deviceName = wrapper.getName(DeviceInstance); //"USB4000" or "USB2000+"
+                modelName = wrapper.getName(DeviceInstance); //"USB4000" or "USB2000+"
                 wrapper.setExternalTriggerMode(DeviceInstance, 0x04);
             }
             catch (Exception ex)
@@ -171,7 +171,7 @@ public class USB2000SpectrometerDevice : Device
             }
             // The USB4000 has a wider count window than other models: 10000 to 50000 instead of
             // 500 to 2500.
-            if (deviceName == "USB4000")
+            if (modelName == "USB4000")
             {
                 maximum = 50000;
                 minimum = 10000;
