@@ -1500,7 +1500,7 @@ namespace Thorlabs.TLBP2.Interop
         // Replaced by a zero handle, so Handle no longer exposes the closed value. Any later
         // method call passes IntPtr.Zero to the driver, and the returned status then decides
         // whether it throws.
-        this._handle = new HandleRef((object) null, IntPtr.Zero);
+        this._handle = new HandleRef(null, IntPtr.Zero);
       }
       // Set outside the if, so the flag ends true on every path.
       this._disposed = true;
