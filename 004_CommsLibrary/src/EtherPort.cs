@@ -270,7 +270,7 @@ namespace CommsLibrary
 
         private bool ReadPacket(out SocketPacket replyPacket)
             {
-            byte[] buffer = new byte[3000];
+            byte[] buffer = new byte[MaxPayloadLength];
             int dataRead = 0;
             int errorCounter = 0; //increment every time a spurious packet header is found, reset whenever a good packet is found
             DateTime startTime = DateTime.Now;
@@ -436,13 +436,11 @@ namespace CommsLibrary
             obj.Length = arr[3 + offset];
             obj.Length = (ushort)((obj.Length << 8) + arr[2 + offset]);
 
-            // The check uses 3000 directly rather than the payload length, so when that constant
-            // changes, this check must change with it.
-            if (offset + obj.Length + 9 >= 3000) //4 byte header + length of payload + SeqNum + Channel + CRC
+            if (offset + obj.Length + 9 >= MaxPayloadLength) //4 byte header + length of payload + SeqNum + Channel + CRC
                 {
                 // An oversized length is clamped so the copy stays inside the array, but the
                 // packet is then reported as invalid.
-                length = 3000 - offset - 9;
+                length = MaxPayloadLength - offset - 9;
                 valid = false;
                 }
             else
