@@ -370,7 +370,7 @@ namespace AOMInterpolationLibrary
                     {
                         if (powerRegionFound)
                         {
-                            powerRegionFailure = "Duplicate [Tunable RF Power vs Wavelength vs Transmission] region found in " + filename;
+                            powerRegionFailure = "Duplicate " + powerTableDelimiter + " region found in " + filename;
                             return false;
                         }
                         else
@@ -415,7 +415,7 @@ namespace AOMInterpolationLibrary
             }
             else
             {
-                powerRegionFailure = "Missing [Tunable RF Power vs Wavelength vs Transmission] region in " + filename;
+                powerRegionFailure = "Missing " + powerTableDelimiter + " region in " + filename;
                 return false;
             }
             if (freqRegionFound)
@@ -426,7 +426,7 @@ namespace AOMInterpolationLibrary
             }
             else
             {
-                frequencyRegionFailure = "Missing [Tunable Wavelength vs RF Frequency] region in " + filename;
+                frequencyRegionFailure = "Missing " + freqTableDelimiter + " region in " + filename;
                 return false;
             }
             return true;
