@@ -599,8 +599,8 @@ namespace WPFLibrary
                     state = value;
                     // Any nonzero retrievedValue, NaN included, counts as on. With retrievedValue
                     // 0 and State true, the cell is highlighted.
-                    bool fasterValue = (retrievedValue == 0) ? false : true;
-                    IsHighlighted = fasterValue != state ? true : false;
+                    bool retrievedState = (retrievedValue == 0) ? false : true;
+                    IsHighlighted = retrievedState != state ? true : false;
 
                     OnPropertyChanged(new PropertyChangedEventArgs("State"));
                 }

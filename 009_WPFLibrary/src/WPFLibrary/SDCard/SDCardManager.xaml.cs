@@ -82,7 +82,7 @@ namespace WPFLibrary.SDCard
             string fileName = ((FileNode)((FrameworkElement)e.OriginalSource).DataContext).Name;
 
             //file on the card to read
-            string to_fill = path + fileName;
+            string cardFilePath = path + fileName;
 
             string response = "";
 
@@ -102,14 +102,13 @@ namespace WPFLibrary.SDCard
 
             // The target file is created or overwritten here, before the card is read.
             var finalFileStream = new System.IO.StreamWriter(filePath);
-            System.IO.TextWriter tw = finalFileStream;
 
-            Port.GetParam("FS:READ=" + to_fill, out response);
+            Port.GetParam("FS:READ=" + cardFilePath, out response);
 
             try
             {
                 // Write errors are dropped; the stream is still closed in finally.
-                tw.Write(response);
+                finalFileStream.Write(response);
             }
             catch (Exception)
             {
@@ -233,10 +232,10 @@ namespace WPFLibrary.SDCard
                         }
                         // Thousands separators are removed, so "1,024" becomes 1024; an unparsable
                         // size gives 0.
-                        string size = split[3].ToString().Replace(",", "");
-                        int menu;
-                        int.TryParse(size, out menu);
-                        resultedNode.Size = menu;
+                        string size = split[3].Replace(",", "");
+                        int fileSize;
+                        int.TryParse(size, out fileSize);
+                        resultedNode.Size = fileSize;
 
                         resultedNode.Name = split[4];
                         resultedNode.Path = node.Path;
