@@ -128,10 +128,10 @@ namespace WPFLibrary.Profiles
         /// </summary>
         protected override bool ProfileHasPriorityName()
         {
-            string elementsExpressProfileName = "ElementsServiceProfile";
+            string elementsServiceProfileName = "ElementsServiceProfile";
             string FidelityHPprofileName = "FidelityHPServiceProfile";
 
-            return ProfileName == FidelityHPprofileName || ProfileName == elementsExpressProfileName;
+            return ProfileName == FidelityHPprofileName || ProfileName == elementsServiceProfileName;
         }
 
         /// <summary>

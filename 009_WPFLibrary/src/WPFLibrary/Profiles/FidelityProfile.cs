@@ -105,10 +105,10 @@ namespace WPFLibrary.Profiles
         /// </summary>
         protected override bool ProfileHasPriorityName()
         {
-            string ElementsSupervisorProfile = "ElementsServiceProfile";
-            string FidelityHPSupervisorProfile = "FidelityHPServiceProfile";
+            string ElementsServiceProfile = "ElementsServiceProfile";
+            string FidelityHPServiceProfile = "FidelityHPServiceProfile";
 
-            return (ProfileName == FidelityHPSupervisorProfile) || (ProfileName == ElementsSupervisorProfile);
+            return (ProfileName == FidelityHPServiceProfile) || (ProfileName == ElementsServiceProfile);
         }
 
         /// <summary>
@@ -320,10 +320,10 @@ namespace WPFLibrary.Profiles
          /// </summary>
          protected override bool ProfileHasPriorityName()
          {
-             string ElementsSupervisorProfile = "ElementsServiceProfile";
-             string FidelityHPSupervisorProfile = "FidelityHPServiceProfile";
+             string ElementsServiceProfile = "ElementsServiceProfile";
+             string FidelityHPServiceProfile = "FidelityHPServiceProfile";
 
-             return (ProfileName == FidelityHPSupervisorProfile) || (ProfileName == ElementsSupervisorProfile);
+             return (ProfileName == FidelityHPServiceProfile) || (ProfileName == ElementsServiceProfile);
          }
 
         /// <summary>

@@ -173,17 +173,17 @@ namespace WPFLibrary.Profiles
         protected override bool ProfileHasPriorityName()
         {
             string DefaultProfile = "DiscoveryDefaultProfile";
-            string SupervisorProfile = "DiscoveryServiceProfile";
-            string ServiceProfile = "DiscoverySupervisorProfile";
+            string ServiceProfile = "DiscoveryServiceProfile";
+            string SupervisorProfile = "DiscoverySupervisorProfile";
                 
             if (LaserPromptConnected == GROUSE_PROMPT)
             {
                 DefaultProfile = "GrouseDefaultProfile";
-                SupervisorProfile = "GrouseServiceProfile";
-                ServiceProfile = "GrouseSupervisorProfile";
+                ServiceProfile = "GrouseServiceProfile";
+                SupervisorProfile = "GrouseSupervisorProfile";
             }
 
-            return (ProfileName == DefaultProfile) || (ProfileName == SupervisorProfile) || (ProfileName == ServiceProfile);
+            return (ProfileName == DefaultProfile) || (ProfileName == ServiceProfile) || (ProfileName == SupervisorProfile);
 
         }
 
