@@ -76,7 +76,7 @@ namespace WPFLibrary.Production_Controls
 
         }
 
-        private void textBoxNumberCheck_PreviewTextInput(object sender, EventArgs e)
+        private void textBoxNumber_NumericValueChanged(object sender, EventArgs e)
         {
             string command;
 
