@@ -291,9 +291,9 @@ namespace WPFLibrary.Interpolation
 
 						// This scale holds every normalized power row, including the last one.
 						double[] wavelengthScale = new double[normalizedData.GetLength(0)];
-						for (int logicalWavelength = 0; logicalWavelength < normalizedData.GetLength(0); logicalWavelength++)
+						for (int powerIndex = 0; powerIndex < normalizedData.GetLength(0); powerIndex++)
 						{
-							wavelengthScale[logicalWavelength] = normalizedData[logicalWavelength, i];
+							wavelengthScale[powerIndex] = normalizedData[powerIndex, i];
 						}
 
 						//This ensures that only the points before the max can be used to interpolate
@@ -529,9 +529,9 @@ namespace WPFLibrary.Interpolation
 				double[,] zValue = new double[xValue.Length, yValue.Length];
 				for (int index = 0; index < wavelengthAxisValues.Length; index++)
 				{
-					for (int wavelength = 0; wavelength < transmissionAxisValues.Length; wavelength++)
+					for (int transmissionIndex = 0; transmissionIndex < transmissionAxisValues.Length; transmissionIndex++)
 					{
-						zValue[wavelength, index] = powerData[wavelength, index];
+						zValue[transmissionIndex, index] = powerData[transmissionIndex, index];
 					}
 				}
 				// The padded last row is filled before the padded last column, so the corner cell
@@ -580,9 +580,9 @@ namespace WPFLibrary.Interpolation
 				double[,] zValue = new double[xValue.Length, yValue.Length];
 				for (int index = 0; index < wavelengthAxisValues.Length; index++)
 				{
-					for (int wavelength = 0; wavelength < transmissionAxisValues.Length; wavelength++)
+					for (int transmissionIndex = 0; transmissionIndex < transmissionAxisValues.Length; transmissionIndex++)
 					{
-						zValue[wavelength, index] = powerData[wavelength, index];
+						zValue[transmissionIndex, index] = powerData[transmissionIndex, index];
 					}
 				}
 				for (int i = 0; i < yValue.Length; i++)
@@ -636,9 +636,9 @@ namespace WPFLibrary.Interpolation
 				double[,] zValue = new double[xValue.Length, yValue.Length];
 				for (int index = 0; index < wavelengthAxisValues.Length; index++)
 				{
-					for (int wavelength1 = 0; wavelength1 < powerAxisValues.Length; wavelength1++)
+					for (int powerIndex = 0; powerIndex < powerAxisValues.Length; powerIndex++)
 					{
-						zValue[wavelength1, index] = normalizedData[wavelength1, index];
+						zValue[powerIndex, index] = normalizedData[powerIndex, index];
 					}
 				}
 				for (int i = 0; i < yValue.Length; i++)
