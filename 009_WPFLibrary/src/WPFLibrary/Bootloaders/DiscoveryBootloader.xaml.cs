@@ -383,24 +383,24 @@ namespace WPFLibrary.Bootloaders
         {
             // Extract the current FileName to pass to the Open File Dialog
             string[] splitPath = OPOFile.Text.Split('\\');
-            string firstName = "";
-            string secondName = "";
+            string fileName = "";
+            string directory = "";
 
 
             // Used to prefill the File Name and Location when the Open File dialog shows up
             if (OPOFile.Text.Contains('\\'))
             {
-                firstName = splitPath[splitPath.Count() - 1];
+                fileName = splitPath[splitPath.Count() - 1];
                 // Splits the path for the dialog: C:\fw\MACOPO.s19 gives the name MACOPO.s19 and
                 // the directory C:\fw, with the -1 dropping the backslash. This runs only when the
                 // text holds a backslash.
-                secondName = OPOFile.Text.Remove(OPOFile.Text.IndexOf(firstName) - 1);
+                directory = OPOFile.Text.Remove(OPOFile.Text.IndexOf(fileName) - 1);
             }
 
             //default settings for the Open File dialog
             System.Windows.Forms.OpenFileDialog dlg = new System.Windows.Forms.OpenFileDialog();
-            dlg.FileName = firstName;
-            dlg.InitialDirectory = secondName;
+            dlg.FileName = fileName;
+            dlg.InitialDirectory = directory;
 
             System.Windows.Forms.DialogResult result = dlg.ShowDialog();
 
@@ -415,21 +415,21 @@ namespace WPFLibrary.Bootloaders
         {
             // Extract the current FileName to pass to the Open File Dialog
             string[] splitPath = pumpFile.Text.Split('\\');
-            string firstName = "";
-            string secondName = "";
+            string fileName = "";
+            string directory = "";
 
             // Used to prefill the File Name and Location when the Open File dialog shows up
             if (pumpFile.Text.Contains('\\'))
             {
-                firstName = splitPath[splitPath.Count() - 1];
+                fileName = splitPath[splitPath.Count() - 1];
                 // Same split as in the OPO browse handler.
-                secondName = pumpFile.Text.Remove(pumpFile.Text.IndexOf(firstName) - 1);
+                directory = pumpFile.Text.Remove(pumpFile.Text.IndexOf(fileName) - 1);
             }
 
             //default settings for the Open File dialog
             System.Windows.Forms.OpenFileDialog dlg = new System.Windows.Forms.OpenFileDialog();
-            dlg.FileName = firstName;
-            dlg.InitialDirectory = secondName;
+            dlg.FileName = fileName;
+            dlg.InitialDirectory = directory;
 
             System.Windows.Forms.DialogResult result = dlg.ShowDialog();
 
@@ -452,9 +452,9 @@ namespace WPFLibrary.Bootloaders
                     //for the additional error check of file name - contains "MACOPO"
                     string[] splitPath = OPOFile.Text.Split('\\');
                     // Only the last path segment is checked, and the check ignores case.
-                    string firstName = splitPath[splitPath.Count() - 1];
+                    string fileName = splitPath[splitPath.Count() - 1];
                     //file name must contain "MACOPO" part.
-                    if (!firstName.ToUpper().Contains("MACOPO"))
+                    if (!fileName.ToUpper().Contains("MACOPO"))
                     {
                         System.Windows.MessageBox.Show("Invalid DiscoveryOPO file selected. The file name normally includes the string ''MACOPO''.");
                     }
@@ -486,13 +486,13 @@ namespace WPFLibrary.Bootloaders
                         oPOUpgradePath = OPOFile.Text;
                         
                         string[] splitPath = OPOFile.Text.Split('\\');
-                        string firstName = "";
-                        string secondName = "";
+                        string fileName = "";
+                        string directory = "";
 
                         if (OPOFile.Text.Contains('\\'))
                         {
-                            firstName = splitPath[splitPath.Count() - 1];
-                            secondName = OPOFile.Text.Remove(OPOFile.Text.IndexOf(firstName) - 1);
+                            fileName = splitPath[splitPath.Count() - 1];
+                            directory = OPOFile.Text.Remove(OPOFile.Text.IndexOf(fileName) - 1);
                         }
 
                         // The window's connection is closed so SerialProtocol and STM32FXBTL can
@@ -947,9 +947,9 @@ namespace WPFLibrary.Bootloaders
 
                 //for the additional error check of file name - contains "GROUSE"
                 string[] splitPath = pumpFile.Text.Split('\\');
-                string firstName = splitPath[splitPath.Count() - 1];
+                string fileName = splitPath[splitPath.Count() - 1];
                 //file name must contain "GROUSE" part.
-                if (!firstName.ToUpper().Contains("GROUSE"))
+                if (!fileName.ToUpper().Contains("GROUSE"))
                 {
                     System.Windows.MessageBox.Show("Invalid Pump file selected. The file name normally includes the string ''GROUSE''.");
                     Upgrading = false;
