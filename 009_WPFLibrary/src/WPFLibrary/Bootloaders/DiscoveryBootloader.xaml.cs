@@ -784,8 +784,8 @@ namespace WPFLibrary.Bootloaders
         private bool ValidateSrecord(string sRecord)
         {
             bool status = true;
-            byte bytes;
-            uint srecordLength, csum, calcCsum;
+            byte sRecordChecksum;
+            uint dataChecksum, csum, calcCsum;
             uint dataLength = 0;
             uint temp;
             byte[] intBytes = new byte[80];
@@ -795,9 +795,9 @@ namespace WPFLibrary.Bootloaders
             {
                 //OK, check record string consistency
 
-                bytes = 0;
+                sRecordChecksum = 0;
                 //string length (should be 2 zeros)
-                status &= ConvertBlock(sRecord.Substring(2), intBytes, ref bytes, 1, false);
+                status &= ConvertBlock(sRecord.Substring(2), intBytes, ref sRecordChecksum, 1, false);
                 // The count byte also covers the 4 address bytes and the checksum byte, so 5 is
                 // taken off: a count of 0x15 leaves 16 data bytes. A count below 5 wraps the uint
                 // to a huge value and fails the 80-byte test below.
@@ -806,15 +806,15 @@ namespace WPFLibrary.Bootloaders
                 if (dataLength <=80 && sRecord.Length >= 14 + dataLength * 2)
                 {
                     //get 32 bit address (should ignore as we do not need to store it)
-                    status &= ConvertBlock(sRecord.Substring(4), intBytes, ref bytes, 4, true);
+                    status &= ConvertBlock(sRecord.Substring(4), intBytes, ref sRecordChecksum, 4, true);
                     temp = (uint)((intBytes[0]) + (intBytes[1] << 8) + (intBytes[2] << 16) + (intBytes[3] << 24));
 
                     //For S3 records, these are the parameters to be written
-                    status &= ConvertBlock(sRecord.Substring(12), intBytes, ref bytes, (uint)dataLength, false);
+                    status &= ConvertBlock(sRecord.Substring(12), intBytes, ref sRecordChecksum, dataLength, false);
 
                     // The running sum is taken here, before the next ConvertBlock call adds the
                     // checksum byte itself to it.
-                    srecordLength = bytes;
+                    dataChecksum = sRecordChecksum;
 
                     if ((status) && (sRecord[1] == '3'))
                     {
@@ -827,11 +827,11 @@ namespace WPFLibrary.Bootloaders
                     }
 
                     //get checksum
-                    status &= ConvertBlock(sRecord.Substring(12 + (int)dataLength * 2), intBytes, ref bytes, 1, false);
+                    status &= ConvertBlock(sRecord.Substring(12 + (int)dataLength * 2), intBytes, ref sRecordChecksum, 1, false);
                     csum = (uint)intBytes[0];
 
                     //check checksum
-                    calcCsum = 0xFF - (srecordLength & 0xFF);
+                    calcCsum = 0xFF - (dataChecksum & 0xFF);
                     if (csum != calcCsum)
                         status = false;
                 }
