@@ -996,11 +996,11 @@ namespace WPFLibrary.Bootloaders
             {
                 // Dispatcher.Invoke is synchronous, so the worker waits until the UI has shown
                 // each block.
-                ProgressEventSignature delDowngradeProgressEvent = new ProgressEventSignature(DiscoveryBootloader_progressEvent);
+                ProgressEventSignature delProgressEvent = new ProgressEventSignature(DiscoveryBootloader_progressEvent);
                 object[] paramList = new object[2];
                 paramList[0] = sender;
                 paramList[1] = args;
-                Dispatcher.Invoke(delDowngradeProgressEvent, paramList);
+                Dispatcher.Invoke(delProgressEvent, paramList);
             }
             else
             {
