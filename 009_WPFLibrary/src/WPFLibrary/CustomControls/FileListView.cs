@@ -1535,7 +1535,7 @@ namespace WpfLibrary.CustomControls
             // Folders always come before files, whatever the key. LINQ orderby is stable, so items
             // with equal keys keep their incoming order. When called from Sort(), that is the
             // previous on-screen order.
-            FileDataModelCollection sopmodels = new FileDataModelCollection();
+            FileDataModelCollection sortedModels = new FileDataModelCollection();
 
             switch (sortKey) {
             // Filename is a full path, but all items share one folder, so this is name order.
@@ -1550,12 +1550,12 @@ namespace WpfLibrary.CustomControls
                         orderby x.Filename 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             case FileSortKey.NameDescending: {
@@ -1568,12 +1568,12 @@ namespace WpfLibrary.CustomControls
                         orderby x.Filename descending 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             // Only files are ordered by size. Folders stay ascending by path, in the descending
@@ -1588,12 +1588,12 @@ namespace WpfLibrary.CustomControls
                         orderby x.FileSize 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             case FileSortKey.SizeDescending: {
@@ -1606,12 +1606,12 @@ namespace WpfLibrary.CustomControls
                         orderby x.FileSize descending 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             // Files are ordered by lowercased extension. A file without one has "" and comes first
@@ -1626,12 +1626,12 @@ namespace WpfLibrary.CustomControls
                         orderby Path.GetExtension(x.Filename).ToLower() 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             case FileSortKey.TypeDescending: {
@@ -1644,12 +1644,12 @@ namespace WpfLibrary.CustomControls
                         orderby Path.GetExtension(x.Filename).ToLower() descending 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             // Unlike size and type, the date keys order folders by date as well.
@@ -1663,12 +1663,12 @@ namespace WpfLibrary.CustomControls
                         orderby x.FileDate 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             case FileSortKey.DateDescending: {
@@ -1681,12 +1681,12 @@ namespace WpfLibrary.CustomControls
                         orderby x.FileDate descending 
                         select x;
                     foreach (FileDataModel item in dirQuery) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
                     foreach (FileDataModel item in fileQuert) {
-                        sopmodels.Add(item);
+                        sortedModels.Add(item);
                     }
-                    models = sopmodels;
+                    models = sortedModels;
                     break;
                 }
             }
