@@ -822,9 +822,7 @@ namespace WpfLibrary.CustomControls
 
 		/// <summary>
 		/// Every key puts directories before files and orders each group separately. For the Size
-		/// and Type keys, directories are ordered by CurrentName in both directions. The
-		/// "NonSelected" and "Selected" query names here refer to directories and files, not to the
-		/// selection.
+		/// and Type keys, directories are ordered by CurrentName in both directions.
 		/// </summary>
 		private void Sort(ref RenameModelCollection models, RenameSortKey sortKey)
 		{
@@ -833,14 +831,14 @@ namespace WpfLibrary.CustomControls
 			switch (sortKey)
 			{
 				case RenameSortKey.IsEdited:
-					var NonSelectedItemsIsEdited = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.IsEdited select x;
-					var SelectedItemsIsEdited = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.IsEdited select x;
-					foreach (var model in NonSelectedItemsIsEdited)
+					var DirectoryItemsIsEdited = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.IsEdited select x;
+					var FileItemsIsEdited = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.IsEdited select x;
+					foreach (var model in DirectoryItemsIsEdited)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsIsEdited)
+					foreach (var model in FileItemsIsEdited)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -848,14 +846,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.IsEditedDescending:
-					var NonSelectedItemsIsEditedDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.IsEdited descending select x;
-					var SelectedItemsIsEditedDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.IsEdited descending select x;
-					foreach (var model in NonSelectedItemsIsEditedDescending)
+					var DirectoryItemsIsEditedDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.IsEdited descending select x;
+					var FileItemsIsEditedDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.IsEdited descending select x;
+					foreach (var model in DirectoryItemsIsEditedDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsIsEditedDescending)
+					foreach (var model in FileItemsIsEditedDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -863,14 +861,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.CurrentName:
-					var NonSelectedItemsCurrentName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
-					var SelectedItemsCurrentName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.CurrentName select x;
-					foreach (var model in NonSelectedItemsCurrentName)
+					var DirectoryItemsCurrentName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
+					var FileItemsCurrentName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.CurrentName select x;
+					foreach (var model in DirectoryItemsCurrentName)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsCurrentName)
+					foreach (var model in FileItemsCurrentName)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -878,14 +876,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.CurrentNameDescending:
-					var NonSelectedItemsCurrentNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName descending select x;
-					var SelectedItemsCurrentNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.CurrentName descending select x;
-					foreach (var model in NonSelectedItemsCurrentNameDescending)
+					var DirectoryItemsCurrentNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName descending select x;
+					var FileItemsCurrentNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.CurrentName descending select x;
+					foreach (var model in DirectoryItemsCurrentNameDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsCurrentNameDescending)
+					foreach (var model in FileItemsCurrentNameDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -893,14 +891,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.NewName:
-					var NonSelectedItemsNewName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.NewName select x;
-					var SelectedItemsNewName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.NewName select x;
-					foreach (var model in NonSelectedItemsNewName)
+					var DirectoryItemsNewName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.NewName select x;
+					var FileItemsNewName = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.NewName select x;
+					foreach (var model in DirectoryItemsNewName)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsNewName)
+					foreach (var model in FileItemsNewName)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -908,14 +906,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.NewNameDescending:
-					var NonSelectedItemsNewNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.NewName descending select x;
-					var SelectedItemsNewNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.NewName descending select x;
-					foreach (var model in NonSelectedItemsNewNameDescending)
+					var DirectoryItemsNewNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.NewName descending select x;
+					var FileItemsNewNameDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.NewName descending select x;
+					foreach (var model in DirectoryItemsNewNameDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsNewNameDescending)
+					foreach (var model in FileItemsNewNameDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -923,14 +921,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.Size:
-					var NonSelectedItemsSize = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
-					var SelectedItemsSize = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileSize select x;
-					foreach (var model in NonSelectedItemsSize)
+					var DirectoryItemsSize = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
+					var FileItemsSize = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileSize select x;
+					foreach (var model in DirectoryItemsSize)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsSize)
+					foreach (var model in FileItemsSize)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -938,14 +936,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.SizeDescending:
-					var NonSelectedItemsSizeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
-					var SelectedItemsSizeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileSize descending select x;
-					foreach (var model in NonSelectedItemsSizeDescending)
+					var DirectoryItemsSizeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
+					var FileItemsSizeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileSize descending select x;
+					foreach (var model in DirectoryItemsSizeDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsSizeDescending)
+					foreach (var model in FileItemsSizeDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -953,16 +951,16 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.Type:
-					var NonSelectedItemsType = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
+					var DirectoryItemsType = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
 					// Type orders files by their extension, lower-cased, so ".JPG" and ".jpg" sort
 					// together. Files without an extension come first in ascending order.
-					var SelectedItemsType = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby System.IO.Path.GetExtension(x.Filename).ToLower() select x;
-					foreach (var model in NonSelectedItemsType)
+					var FileItemsType = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby System.IO.Path.GetExtension(x.Filename).ToLower() select x;
+					foreach (var model in DirectoryItemsType)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsType)
+					foreach (var model in FileItemsType)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -970,14 +968,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.TypeDescending:
-					var NonSelectedItemsTypeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
-					var SelectedItemsTypeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby System.IO.Path.GetExtension(x.Filename).ToLower() descending select x;
-					foreach (var model in NonSelectedItemsTypeDescending)
+					var DirectoryItemsTypeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.CurrentName select x;
+					var FileItemsTypeDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby System.IO.Path.GetExtension(x.Filename).ToLower() descending select x;
+					foreach (var model in DirectoryItemsTypeDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsTypeDescending)
+					foreach (var model in FileItemsTypeDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -985,14 +983,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.Date:
-					var NonSelectedItemsDate = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.FileDate select x;
-					var SelectedItemsDate = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileDate select x;
-					foreach (var model in NonSelectedItemsDate)
+					var DirectoryItemsDate = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.FileDate select x;
+					var FileItemsDate = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileDate select x;
+					foreach (var model in DirectoryItemsDate)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsDate)
+					foreach (var model in FileItemsDate)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -1000,14 +998,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.DateDescending:
-					var NonSelectedItemsDateDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.FileDate descending select x;
-					var SelectedItemsDateDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileDate descending select x;
-					foreach (var model in NonSelectedItemsDateDescending)
+					var DirectoryItemsDateDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.FileDate descending select x;
+					var FileItemsDateDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.FileDate descending select x;
+					foreach (var model in DirectoryItemsDateDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsDateDescending)
+					foreach (var model in FileItemsDateDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -1015,14 +1013,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.Filename:
-					var NonSelectedItemsTitle = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.DisplayName select x;
-					var SelectedItemsTitle = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.DisplayName select x;
-					foreach (var model in NonSelectedItemsTitle)
+					var DirectoryItemsTitle = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.DisplayName select x;
+					var FileItemsTitle = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.DisplayName select x;
+					foreach (var model in DirectoryItemsTitle)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsTitle)
+					foreach (var model in FileItemsTitle)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
@@ -1030,14 +1028,14 @@ namespace WpfLibrary.CustomControls
 					models = Temp;
 					break;
 				case RenameSortKey.FilenameDescending:
-					var NonSelectedItemsTitleDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.DisplayName descending select x;
-					var SelectedItemsTitleDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.DisplayName descending select x;
-					foreach (var model in NonSelectedItemsTitleDescending)
+					var DirectoryItemsTitleDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) == FileAttributes.Directory orderby x.DisplayName descending select x;
+					var FileItemsTitleDescending = from RenameModel x in models where (x.Attributes & FileAttributes.Directory) != FileAttributes.Directory orderby x.DisplayName descending select x;
+					foreach (var model in DirectoryItemsTitleDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
 					}
-					foreach (var model in SelectedItemsTitleDescending)
+					foreach (var model in FileItemsTitleDescending)
 					{
 						RenameModel SortModel = (RenameModel)model;
 						Temp.Add(SortModel);
