@@ -538,7 +538,7 @@ namespace WPFLibrary.Production_Controls
             }
         }
 
-        private int sweepMin = 680;
+        private int sweepMin = WavelengthLimitValidationRule.WavelengthMin;
         public string SweepMin
         {
             get { return sweepMin.ToString(); }
@@ -549,7 +549,7 @@ namespace WPFLibrary.Production_Controls
             }
         }
 
-        private int sweepMax = 1300;
+        private int sweepMax = WavelengthLimitValidationRule.WavelengthMax;
         public string SweepMax
         {
             get { return sweepMax.ToString(); }
