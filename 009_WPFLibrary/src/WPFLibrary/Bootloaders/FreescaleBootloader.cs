@@ -189,7 +189,7 @@ namespace WPFLibrary.Bootloaders
                 byte data;
                 result = AsciiToHex(text.Substring((int)j, 2), out data);
                 // Byte addition wraps modulo 256, which is all the final checksum step needs.
-                sRecordChecksum += (byte)data;
+                sRecordChecksum += data;
                 Bytes[i] = data;
                 if (reverse)
                 {

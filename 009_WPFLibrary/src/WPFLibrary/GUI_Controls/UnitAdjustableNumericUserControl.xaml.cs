@@ -230,7 +230,7 @@ namespace WPFLibrary.GUI_Controls
 
                         //Keep the value within the lower bound, otherwise jump to the limit in the direction of the key
                         if (value >= LowerLimit && value > LowerLimit)
-                            NumericValue = (int)value;
+                            NumericValue = value;
                         else
                         {
                             // In the negative branch only the lower bound is checked. A result at
@@ -256,7 +256,7 @@ namespace WPFLibrary.GUI_Controls
 
                         //Keep the value within the bounds, otherwise jump to the limit in the direction of the key
                         if (value <= UpperLimit && value > LowerLimit)
-                            NumericValue = (int)value;
+                            NumericValue = value;
                         else
                         {
                             // A result equal to LowerLimit counts as out of range. Example: with
