@@ -310,7 +310,7 @@ namespace WpfLibrary.Components
 			// The extension is matched with its trailing ';'. For example, ".mp3" becomes
 			// "*.mp3;", which matches, while a file with no extension gives "*;", which never
 			// matches.
-			return _validSoundExtFilter.Contains("*" + Path.GetExtension(filename).ToString().ToLower() + ";");
+			return _validSoundExtFilter.Contains("*" + Path.GetExtension(filename).ToLower() + ";");
 		}
 
 		/// <summary>
@@ -1438,17 +1438,17 @@ namespace WpfLibrary.Components
 								value = (int.MaxValue / 256) * LimitGain(buffer[index + 1], _encodeGain);
 								byte[] intRightBytes = BitConverter.GetBytes((Int64)Math.Round(value, MidpointRounding.AwayFromZero));
 								
-								writer.Write((byte)(intLeftBytes[2]));
-								writer.Write((byte)(intLeftBytes[1]));
-								writer.Write((byte)(intLeftBytes[0]));
-								writer.Write((byte)(intRightBytes[2]));
-								writer.Write((byte)(intRightBytes[1]));
-								writer.Write((byte)(intRightBytes[0]));
+								writer.Write(intLeftBytes[2]);
+								writer.Write(intLeftBytes[1]);
+								writer.Write(intLeftBytes[0]);
+								writer.Write(intRightBytes[2]);
+								writer.Write(intRightBytes[1]);
+								writer.Write(intRightBytes[0]);
 							}
 							else if (infoData.Bit == 32)
 							{
-								writer.Write(Utility.ConvertToBigEndian((float)LimitGain(buffer[index], _encodeGain)));
-								writer.Write(Utility.ConvertToBigEndian((float)LimitGain(buffer[index + 1], _encodeGain)));
+								writer.Write(Utility.ConvertToBigEndian(LimitGain(buffer[index], _encodeGain)));
+								writer.Write(Utility.ConvertToBigEndian(LimitGain(buffer[index + 1], _encodeGain)));
 							}
 							else
 							{
@@ -1477,13 +1477,13 @@ namespace WpfLibrary.Components
 								double value = (int.MaxValue / 256) * LimitGain(buffer[index], _encodeGain);
 								byte[] intMonoBytes = BitConverter.GetBytes((Int64)Math.Round(value, MidpointRounding.AwayFromZero));
 								
-								writer.Write((byte)(intMonoBytes[2]));
-								writer.Write((byte)(intMonoBytes[1]));
-								writer.Write((byte)(intMonoBytes[0]));
+								writer.Write(intMonoBytes[2]);
+								writer.Write(intMonoBytes[1]);
+								writer.Write(intMonoBytes[0]);
 							}
 							else if (infoData.Bit == 32)
 							{
-								writer.Write(Utility.ConvertToBigEndian((float)LimitGain(buffer[index], _encodeGain)));
+								writer.Write(Utility.ConvertToBigEndian(LimitGain(buffer[index], _encodeGain)));
 							}
 							else
 							{

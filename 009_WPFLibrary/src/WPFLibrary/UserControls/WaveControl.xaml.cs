@@ -204,12 +204,12 @@ namespace WpfLibrary.UserControls
                     // Maps the pixel to a sample in proportion; for example x=50 with 200 pixels
                     // and 48000 samples gives 12000. X may be negative or beyond the width while
                     // dragging, and the value is not clamped here.
-                    _model.PlayStartSample = (long)((double)_model.SampleCount * ((double)(p.X) / (double)(Config.WaveWidth)));
+                    _model.PlayStartSample = (long)((double)_model.SampleCount * (p.X / (double)(Config.WaveWidth)));
                 }
                 else if (_endBarDragging)
                 {
                     Point p = Mouse.GetPosition(waveImage);
-                    _model.PlayEndSample = (long)((double)_model.SampleCount * ((double)(p.X) / (double)(Config.WaveWidth)));
+                    _model.PlayEndSample = (long)((double)_model.SampleCount * (p.X / (double)(Config.WaveWidth)));
                 }
             }
         }
@@ -441,7 +441,7 @@ namespace WpfLibrary.UserControls
                     {
                         Point p = Mouse.GetPosition(waveImage);
                         BassEngine.SetCurrentSamplePosition(_model.StreamHandle,
-                            (long)((double)_model.SampleCount * ((double)(p.X) / (double)(Config.WaveWidth))), _model.ChannelCount);
+                            (long)((double)_model.SampleCount * (p.X / (double)(Config.WaveWidth))), _model.ChannelCount);
                     }
                 }
             }
@@ -474,7 +474,7 @@ namespace WpfLibrary.UserControls
                 {
                     Point p = Mouse.GetPosition(waveImage);
                     long oldEnd = _model.PlayEndSample;
-                    long newEnd =(long)((double)_model.SampleCount * ((double)(p.X) / (double)(Config.WaveWidth)));
+                    long newEnd =(long)((double)_model.SampleCount * (p.X / (double)(Config.WaveWidth)));
                     if (oldEnd != newEnd)
                     {
                         _model.PlayEndSample = newEnd;
@@ -486,7 +486,7 @@ namespace WpfLibrary.UserControls
                 {
                     Point p = Mouse.GetPosition(waveImage);
                     long oldStart = _model.PlayStartSample;
-                    long newStart = (long)((double)_model.SampleCount * ((double)(p.X) / (double)(Config.WaveWidth)));
+                    long newStart = (long)((double)_model.SampleCount * (p.X / (double)(Config.WaveWidth)));
                     if (oldStart != newStart)
                     {
                         _model.PlayStartSample = newStart;

@@ -686,8 +686,7 @@ namespace WpfLibrary.ViewModels
         envelopeValues.Length = 0;
         foreach (var envelope in model.EnvelopeData)
         {
-          var value = (float)envelope;
-          envelopeValues.Append(value);
+          envelopeValues.Append(envelope);
           envelopeValues.Append(' ');
         }
         source.Add(new XElement("Envelope", envelopeValues.ToString()));
