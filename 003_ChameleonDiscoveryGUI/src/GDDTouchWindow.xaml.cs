@@ -614,7 +614,7 @@ namespace ChameleonDiscoveryGUI
             }
             // There are 32 curve slots. Entries read "index name", so the list position equals the
             // slot number, and name checks use EndsWith or Contains.
-            for (byte i = 0; i < 32; i++)
+            for (byte i = 0; i < Globals.MAXIMUM_CURVES; i++)
             {
                 port.GetParam("?CURVEN:" + i.ToString(), out s);
                 incomingList.Add(i.ToString() + " " + s);
@@ -633,9 +633,9 @@ namespace ChameleonDiscoveryGUI
         {
             this.Cursor = Cursors.Wait;
             string s = String.Empty;
-            List<CurvePoint> newCurvePoints = new List<CurvePoint>(12);
+            List<CurvePoint> newCurvePoints = new List<CurvePoint>(Globals.POINTS_PER_CURVE);
             CurveSeries.Clear();
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < Globals.POINTS_PER_CURVE; i++)
             {
                 // Query looks like "?CURVEPT:3=2". The reply is expected as "wavelength GDD" split
                 // by one space; any other shape leaves the row at 0/0, and an unparsable part
@@ -803,7 +803,7 @@ namespace ChameleonDiscoveryGUI
                 CurvePoints[editedRowIndex].MaxGDD = GetMaxGDD(CurvePoints[editedRowIndex].Wavelength);
             if (CurvePoints[editedRowIndex].Wavelength != oldCellValue)
             {
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < Globals.POINTS_PER_CURVE; i++)
                 {
                     var newPoint = new CurvePoint(port);
                     newPoint.Wavelength = CurvePoints[i].Wavelength;
@@ -824,7 +824,7 @@ namespace ChameleonDiscoveryGUI
                     }
                 }
                 // Pads back to 12 rows with empty points.
-                for (int i = newList.Count; i < 12; i++)
+                for (int i = newList.Count; i < Globals.POINTS_PER_CURVE; i++)
                 {
                     var newPoint = new CurvePoint(port);
                     newPoint.Wavelength = 0;
@@ -832,7 +832,7 @@ namespace ChameleonDiscoveryGUI
                     newPoint.MaxGDD = 0;
                     newList.Add(newPoint);
                 }
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < Globals.POINTS_PER_CURVE; i++)
                 {
                     // editedRowIndex follows the edited point to its new row so the current cell
                     // can be moved there.
@@ -1067,7 +1067,7 @@ namespace ChameleonDiscoveryGUI
             private int wv = 0;
             private int gDD = 0;
             private ChameleonPort port;
-            int maxGDD = 65535;
+            int maxGDD = Globals.MAXIMUM_LASER_GDD;
             bool gDDIsTuning = false;
             bool wavelengthIsTuning = false;
 

@@ -616,7 +616,7 @@ namespace ChameleonDiscoveryGUI
                 return;
             }
             // update the curve list     
-            for (byte ii = 0; ii < 32; ii++)
+            for (byte ii = 0; ii < Globals.MAXIMUM_CURVES; ii++)
             {
                 port.GetParam("?CURVEN:" + ii.ToString(), out curveN);
                 tempList.Add(ii.ToString() + " " + curveN);
@@ -638,11 +638,11 @@ namespace ChameleonDiscoveryGUI
         {
             this.Cursor = Cursors.Wait;
             string curvePoint = string.Empty;
-            List<CurvePoint> tempCurvePoints = new List<CurvePoint>(12);
+            List<CurvePoint> tempCurvePoints = new List<CurvePoint>(Globals.POINTS_PER_CURVE);
             CurveSeries.Clear();
             // Each curve has 12 points. A reply that does not split into exactly two words leaves
             // a blank (0, 0) point, and an unparsable number becomes 0.
-            for (int ii = 0; ii < 12; ii++)
+            for (int ii = 0; ii < Globals.POINTS_PER_CURVE; ii++)
             {
                 port.GetParam("?CURVEPT:" + theCurveNumber.ToString("D") + "=" + ii.ToString("D"), out curvePoint);
                 string[] points = curvePoint.Split(new char[] { ' ' });
@@ -838,7 +838,7 @@ namespace ChameleonDiscoveryGUI
             if (CurvePoints[editedRowIndex].Wavelength != oldCellValue)
             {
                 // clear out all zero wavelength points so we can order the table by wavelength
-                for (int ii = 0; ii < 12; ii++)
+                for (int ii = 0; ii < Globals.POINTS_PER_CURVE; ii++)
                 {
                     CurvePoint tempnew = new CurvePoint(port);
                     tempnew.Wavelength = CurvePoints[ii].Wavelength;
@@ -863,7 +863,7 @@ namespace ChameleonDiscoveryGUI
                 }
 
                 // re-add the blank points to the end 
-                for (int jj = points2.Count(); jj < 12; jj++)
+                for (int jj = points2.Count(); jj < Globals.POINTS_PER_CURVE; jj++)
                 {
                     CurvePoint tempnew3 = new CurvePoint(port);
                     tempnew3.Wavelength = 0;
@@ -872,7 +872,7 @@ namespace ChameleonDiscoveryGUI
                     points2.Add(tempnew3);
                 }
                 // this refreshes the table but keeps the selected cell in the same spot
-                for (int kk = 0; kk < 12; kk++)
+                for (int kk = 0; kk < Globals.POINTS_PER_CURVE; kk++)
                 {
                     // record the new position for the edited point
                     if (points2[kk].Wavelength == wavelengthHolder)
@@ -1079,7 +1079,7 @@ namespace ChameleonDiscoveryGUI
             /// <summary>
             /// 65535 leaves GDD effectively unclamped until a real maximum is set.
             /// </summary>
-            private int maxGDD = 65535;
+            private int maxGDD = Globals.MAXIMUM_LASER_GDD;
             int gDD;
             private ChameleonPort port;
             bool gDDIsTuning;
