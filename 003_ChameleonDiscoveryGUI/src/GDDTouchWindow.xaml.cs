@@ -170,9 +170,9 @@ namespace ChameleonDiscoveryGUI
             {
                 if (port.Connected)
                 {
-                    int freqOffset = 0;
-                    port.GetParam("?TS", out freqOffset);
-                    Wavelengthtuning = (freqOffset == 0 ? false : true);
+                    int tuningStatus = 0;
+                    port.GetParam("?TS", out tuningStatus);
+                    Wavelengthtuning = (tuningStatus == 0 ? false : true);
                     RefreshWavelengthStatus();
                     // keyFeedback keeps the LED orange for one poll, and a second refresh 50 ms
                     // later turns it back off.
@@ -663,10 +663,10 @@ namespace ChameleonDiscoveryGUI
             CurvePoints = newCurvePoints;
             CurvePointsLimiter();
             // Removes the DataGrid's blank add row so exactly the 12 curve rows are shown.
-            System.ComponentModel.IEditableCollectionView newItemPlaceholderPosition = PointsDataGrid.Items;
-            if (newItemPlaceholderPosition != null)
+            System.ComponentModel.IEditableCollectionView itemsView = PointsDataGrid.Items;
+            if (itemsView != null)
             {
-                newItemPlaceholderPosition.NewItemPlaceholderPosition = System.ComponentModel.NewItemPlaceholderPosition.None;
+                itemsView.NewItemPlaceholderPosition = System.ComponentModel.NewItemPlaceholderPosition.None;
             }
         }
 
@@ -791,15 +791,14 @@ namespace ChameleonDiscoveryGUI
             List<CurvePoint> localCurvePoints = new List<CurvePoint>();
             List<CurvePoint> newList = new List<CurvePoint>();
 
-            // This holds the wavelength just entered, not the value from before the edit; it is
-            // used below to find where the edited point lands after sorting.
-            int oldValue = CurvePoints[editedRowIndex].Wavelength;
+            // Used below to find where the edited point lands after sorting.
+            int editedWavelength = CurvePoints[editedRowIndex].Wavelength;
 
             if (CurvePoints[editedRowIndex].Wavelength != 0 && (CurvePoints[editedRowIndex].Wavelength < wavelengthMin || CurvePoints[editedRowIndex].Wavelength > wavelengthMax))
             {
                 CurvePoints[editedRowIndex].Wavelength = oldCellValue;
             }
-            if (oldValue != 0)
+            if (editedWavelength != 0)
                 CurvePoints[editedRowIndex].MaxGDD = GetMaxGDD(CurvePoints[editedRowIndex].Wavelength);
             if (CurvePoints[editedRowIndex].Wavelength != oldCellValue)
             {
@@ -836,7 +835,7 @@ namespace ChameleonDiscoveryGUI
                 {
                     // editedRowIndex follows the edited point to its new row so the current cell
                     // can be moved there.
-                    if (newList[i].Wavelength == oldValue)
+                    if (newList[i].Wavelength == editedWavelength)
                     {
                         editedRowIndex = i;
                     }
@@ -845,7 +844,7 @@ namespace ChameleonDiscoveryGUI
                     curvePoints[i].MaxGDD = newList[i].MaxGDD;
                 }
                 CurvePoints = curvePoints;
-                if (oldValue != 0)
+                if (editedWavelength != 0)
                 {
                     PointsDataGrid.SelectedCells.Clear();
                     PointsDataGrid.CurrentCell = new DataGridCellInfo(PointsDataGrid.Items[editedRowIndex], PointsDataGrid.Columns[0]);
