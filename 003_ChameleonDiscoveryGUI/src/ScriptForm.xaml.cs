@@ -413,27 +413,27 @@ namespace ChameleonDiscoveryGUI
                 bool validFormat = true;
                 while(tmpStr != null && validFormat != false)
                 {
-                    string[] theFirstLineText = tmpStr.Split('\t');
+                    string[] lineFields = tmpStr.Split('\t');
                     // GetUpperBound(0) >= 1 requires at least two tab-separated fields. Any fields
                     // after the second are ignored.
-                    if(theFirstLineText[0] == "Delay" && theFirstLineText.GetUpperBound(0) >= 1
-                        && double.TryParse(theFirstLineText[1], out tmpdelay))
+                    if(lineFields[0] == "Delay" && lineFields.GetUpperBound(0) >= 1
+                        && double.TryParse(lineFields[1], out tmpdelay))
                     {
                         DelayScriptNode sn = new DelayScriptNode();
                         sn.delay = tmpdelay;
                         TheItems.Add(sn);
                     }
-                    else if(theFirstLineText[0] == "Command" && theFirstLineText.GetUpperBound(0) >= 1)
+                    else if(lineFields[0] == "Command" && lineFields.GetUpperBound(0) >= 1)
                     {
                         CommandScriptNode sn = new CommandScriptNode(port);
-                        sn.ScriptStep = theFirstLineText[1];
+                        sn.ScriptStep = lineFields[1];
                         TheItems.Add(sn);
                     }
-                    else if(theFirstLineText[0] == "Comment" && theFirstLineText.GetUpperBound(0) >= 1)
+                    else if(lineFields[0] == "Comment" && lineFields.GetUpperBound(0) >= 1)
                     {
                         CommentScriptNode sn = new CommentScriptNode();
                         sn.ScriptStep = "Comment";
-                        sn.Result = theFirstLineText[1];
+                        sn.Result = lineFields[1];
                         TheItems.Add(sn);
                     }
                     else

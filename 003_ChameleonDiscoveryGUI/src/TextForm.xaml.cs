@@ -86,7 +86,7 @@ namespace ChameleonDiscoveryGUI
             Close();
         }
 
-        private void DelayScriptNodeForm_Shown(object sender, EventArgs e)
+        private void TextForm_ContentRendered(object sender, EventArgs e)
         {
             if (requireNumber)
             {
