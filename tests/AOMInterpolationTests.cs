@@ -50,17 +50,21 @@ public class AOMInterpolationTests : IDisposable
         Assert.Equal("L1F87.250D1.56", aom.DoInterpolate(825, 52));
         Assert.Equal("L1F111.000D4.00", aom.DoInterpolate(1300, 100));
         Assert.Null(aom.DoInterpolate(1301, 50));
+        // 660 nm is in range, but the frequency map starts at 680 nm.
+        Assert.Null(aom.DoInterpolate(660, 50));
         Assert.Null(aom.DoInterpolate(825, 101));
     }
 
-    [Fact]
-    public void Tunable_CurvePeakingAtLastPowerRow_UsesThatRow()
+    // 50 % lies between 40 % (power 4) and 100 % (power 5): 4 + 10/60. 0 % lies below the
+    // first point and extrapolates from the first segment (10 % to 30 %): 0 - 10/20.
+    [Theory]
+    [InlineData(new double[] { 0, 10, 20, 30, 40, 100 }, 50, "L1F96.000D4.17")]
+    [InlineData(new double[] { 10, 30, 50, 70, 100, 90 }, 0, "L1F96.000D-0.50")]
+    public void Tunable_CurveEnds_UseTheirOwnSegment(double[] curve, int transmission, string expected)
     {
-        double[] rising = { 0, 10, 20, 30, 40, 100 };
         var aom = new TunableAOMInterpolation();
-        Assert.True(aom.ParseRawFile(Write(PowerRegion(w => rising) + FreqRegion())));
-        // 50 % lies between 40 % (power 4) and 100 % (power 5): 4 + 10/60.
-        Assert.Equal("L1F96.000D4.17", aom.DoInterpolate(1000, 50));
+        Assert.True(aom.ParseRawFile(Write(PowerRegion(w => curve) + FreqRegion())));
+        Assert.Equal(expected, aom.DoInterpolate(1000, transmission));
     }
 
     [Theory]

@@ -187,7 +187,8 @@ namespace AOMInterpolationLibrary
 
         /// <summary>
         /// Returns "L1F&lt;freq&gt;D&lt;power&gt;", with the frequency to 3 decimals and the power
-        /// to 2, or null outside 0..100 percent and 650..1300 wavelength.
+        /// to 2, or null outside 0..100 percent and 650..1300 wavelength, or at a wavelength that
+        /// the frequency map lacks.
         /// </summary>
         public string DoInterpolate(int wavelength, int transmission)
         {
@@ -219,12 +220,11 @@ namespace AOMInterpolationLibrary
 
            double outputValue = BilinearInterpolation(tempTrans, tempWaves, tempPowData, transmission, wavelength);
            string outputCommand = "L1F";
-           // A wavelength not present in the frequency map falls back to 100.0 when the lookup
-           // throws.
-           double outputFrequency = 100.0;
+           // A wavelength not present in the frequency map has no frequency to send.
+           double outputFrequency;
            try {
                outputFrequency = rawFreqCalibrationData[wavelength];
-           } catch { }
+           } catch { return null; }
            outputCommand = outputCommand + outputFrequency.ToString("F3", CultureInfo.InvariantCulture) + "D";
            outputCommand = outputCommand + outputValue.ToString("F2", CultureInfo.InvariantCulture);
            return outputCommand; 
@@ -293,7 +293,7 @@ namespace AOMInterpolationLibrary
                                 upperIndex = i;
                                 break;
                             }
-                            else if (transmissionValue >= tempMaxedDataArray[i] && transmissionValue < tempMaxedDataArray[i + 1])
+                            else if ((i == 0 && transmissionValue < tempMaxedDataArray[0]) || (transmissionValue >= tempMaxedDataArray[i] && transmissionValue < tempMaxedDataArray[i + 1]))
                             {
                                 lowerIndex = i;
                                 upperIndex = i + 1;
