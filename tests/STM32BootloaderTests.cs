@@ -104,14 +104,25 @@ namespace Tests
         }
 
         [Fact]
-        public void Execute_RecordRefusedFourTimes_GivesUpWithoutLocking()
+        public void Execute_RecordRefusedFourTimes_GivesUpLockedAndDisconnected()
         {
             answer = line => line.StartsWith("BTL:W=") ? "E" : "";
 
             Assert.False(STM32FXBTL.Execute(HostEnd, HexFile(Data1, EndOfFile), 2, false));
 
             Assert.Equal(4, Received("BTL:W=" + Data1).Count);
-            Assert.Empty(Received("BTL:LOCK=1"));
+            Assert.Equal(new[] { "BTL:LOCK=0", "BTL:LOCK=1" }, Received("BTL:LOCK="));
+            Assert.Equal(new[] { "PROMPT=1" }, Received("PROMPT=1"));
+        }
+
+        [Theory]
+        [InlineData(".", true)]
+        [InlineData("E", false)]
+        public void FlashErase_ReportsWhetherTheBootloaderAcceptedTheDelete(string reply, bool expected)
+        {
+            answer = line => line == "BTL:DELAPP=1" ? reply : "";
+
+            Assert.Equal(expected, STM32FXBTL.FlashErase(HostEnd));
         }
 
         [Fact]

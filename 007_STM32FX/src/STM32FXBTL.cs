@@ -406,9 +406,10 @@ namespace STM32FX
             // Erasing the application area can take far longer than a normal reply, so the timeout
             // is raised to 20 s just for the delete command.
             serial.Timeout = BTL_FLASH_ERASE_PERIOD;
+            bool success = false;
             try
             {
-                serial.Transfer(BTL_DELETE_APP_CMD, out sReceived, out opTime);
+                success = serial.Transfer(BTL_DELETE_APP_CMD, out sReceived, out opTime);
                 serial.Disconnect();
             }
             catch (Exception e)
@@ -416,7 +417,8 @@ namespace STM32FX
                 throw;
             }
 
-            return true;
+            // The bootloader accepts the command with ".", as it does each written record.
+            return success && ".".Equals(sReceived);
         }
 
         /// <summary>
@@ -496,19 +498,19 @@ namespace STM32FX
                     // Each line is checked locally before it is sent. A bad checksum or bad hex
                     // stops the transfer before that line reaches the device, and a parse
                     // exception also returns false.
-                    if (!dec.ParseHEXRecord(sRecord, out rAddress, out recordType, out eipData)) return false;
+                    if (!dec.ParseHEXRecord(sRecord, out rAddress, out recordType, out eipData)) return Abandon(serial, fileStream);
                 }
                 catch (Exception e)
                 {
-                    return false;
+                    return Abandon(serial, fileStream);
                 }
 
                 // Send HEX commands
                 do
                 {
                     // The counter is checked before each send, so a record is tried at most 4
-                    // times. The fifth pass returns false with the bootloader still unlocked.
-                    if (errorCnt++ > 3) return false;         // Give up after 4 attempts to send command
+                    // times. The fifth pass locks the bootloader again and returns false.
+                    if (errorCnt++ > 3) return Abandon(serial, fileStream);         // Give up after 4 attempts to send command
 
                     // Send Command
                     try
@@ -541,6 +543,7 @@ namespace STM32FX
                 // record, has been accepted.
                 serial.Transfer(BTL_LOCK_CMD, out sReceived, out opTime);
                 serial.Disconnect();
+                fileStream.Close();
             }
             catch (Exception e)
             {
@@ -548,6 +551,21 @@ namespace STM32FX
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Ends a failed Execute: locks flash writes again, closes the port and the HEX file.
+        /// </summary>
+        /// <returns>false, the result of the failed Execute</returns>
+        private static bool Abandon(SerialProtocol serial, StreamReader fileStream)
+        {
+            string sReceived = String.Empty;
+            Int64 opTime = 0;
+
+            fileStream.Close();
+            serial.Transfer(BTL_LOCK_CMD, out sReceived, out opTime);
+            serial.Disconnect();
+            return false;
         }
 
         /// <summary>
