@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using CommsLibrary;
 using Fieldmax2DLLServerNET;
 using NationalInstruments.VisaNS;
@@ -94,16 +95,16 @@ public class DevicesTests
         }
     }
 
-    // 64 pixels at 500 + 2 nm each; pixel 20 (the dark reference) and the rest read 100 counts,
-    // pixel 40 adds countsPerMs for every millisecond of integration.
-    static USB2000SpectrometerDevice AttachSpectrometer(double countsPerMs)
+    // 64 pixels at 500 + 2 nm each; pixel 20 (the dark reference) reads dark counts and the rest
+    // 100, pixel 40 adds countsPerMs for every millisecond of integration.
+    static USB2000SpectrometerDevice AttachSpectrometer(double countsPerMs, double dark = 100)
     {
         NETWrapper.Attached.Add(new NETWrapper.Spectrometer
         {
             SerialNumber = "USB2G1234",
             Name = "USB2000+",
             Wavelengths = Enumerable.Range(0, 64).Select(i => 500.0 + 2 * i).ToArray(),
-            Measure = us => Enumerable.Range(0, 64).Select(i => i == 40 ? 100 + countsPerMs * us / 1000 : 100).ToArray(),
+            Measure = us => Enumerable.Range(0, 64).Select(i => i == 40 ? 100 + countsPerMs * us / 1000 : i == 20 ? dark : 100).ToArray(),
         });
         USB2000SpectrometerDevice.GetDevices();
         var spectrometer = new USB2000SpectrometerDevice("USB2G1234");
@@ -130,6 +131,19 @@ public class DevicesTests
             Assert.Equal(40, spectrometer.peakIndex);
             Assert.Equal(1000, spectrometer.peakCount);
             Assert.Equal(800, shown.Max());
+        }
+        finally { DetachSpectrometers(); }
+    }
+
+    [Fact]
+    public void USB2000_BaselinePixelFarAboveTheRest_FailsTheReadInsteadOfHanging()
+    {
+        try
+        {
+            var spectrometer = AttachSpectrometer(50, dark: 5000);
+            var read = Task.Run(() => spectrometer.GetParam("PeakCount", out int _));
+            Assert.True(read.Wait(5000));
+            Assert.False(read.Result);
         }
         finally { DetachSpectrometers(); }
     }

@@ -179,6 +179,7 @@ public class USB2000SpectrometerDevice : Device
 
             double maxValue = 0;
             int maxIndex = 0;
+            int baselineRetries = 0;
             // With auto-integration off, the stored integrate_time is used as set and one
             // acquisition is taken.
             if (auto_integrate)
@@ -228,11 +229,12 @@ public class USB2000SpectrometerDevice : Device
                 }
 
                 // A strongly negative pixel means the baseline sample was unusable. The spectrum
-                // is taken again with the same integration time, and the peak and step logic below
-                // are skipped.
+                // is taken again with the same integration time, up to 10 times, and the peak and
+                // step logic below are skipped. A baseline that stays unusable fails the acquisition.
                 if (minValue < -4000)
                 {
-                    continue;
+                    if (baselineRetries++ < 10) continue;
+                    break;
                 }
 
                 // Peak index and count are taken before scaling, so peakCount holds raw
