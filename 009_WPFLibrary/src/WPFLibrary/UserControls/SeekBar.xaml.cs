@@ -44,11 +44,6 @@ namespace WpfLibrary.UserControls {
                 return _value;
             }
             set {
-                // While Editable is false, setting Value from code is ignored too, not just mouse
-                // input.
-                if (!Editable) {
-                    return;
-                }
                 // 値が最大値を超えている場合や、0 以下の場合は超えないように制限
                 if (value > _maxValue) {
                     _value = _maxValue;
