@@ -259,8 +259,9 @@ namespace WPFLibrary.Production_Controls
                    Interpolate.AOMInternalToLaser = !value;
 
                 // On handing control back to the laser, the laser's ?AOMTT value is read into the
-                // interpolator so both agree. The float is truncated, e.g. 45.7 becomes 45.
-                if (!value)
+                // interpolator, when there is one, so both agree. The float is truncated, e.g. 45.7
+                // becomes 45.
+                if (!value && Interpolate != null)
                 {
                     float localTransmission;
                     laser.GetParam("?AOMTT", out localTransmission);
@@ -367,7 +368,7 @@ namespace WPFLibrary.Production_Controls
                 if (FixedInterpolate != null)
                     FixedInterpolate.AOMInternalToLaser = !value;
 
-                if (!value)
+                if (!value && FixedInterpolate != null)
                 {
                     int localTransmission;
                     laser.GetParam("?AOMFT", out localTransmission);
