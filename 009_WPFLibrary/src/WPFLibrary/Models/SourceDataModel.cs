@@ -718,14 +718,15 @@ namespace WpfLibrary.Models
         }
 
         /// <summary>
-        /// With onlyUpdateFile, the reload is skipped when size and write time are unchanged.
+        /// With onlyUpdateFile, the reload is skipped when size and write time are unchanged, or
+        /// when the file is gone.
         /// </summary>
         public void Reload(bool onlyUpdateFile)
         {
             if (onlyUpdateFile)
             {
                 FileInfo fileinfo = new FileInfo(_filename);
-                if (fileinfo != null && _filesize == fileinfo.Length && _filedate == fileinfo.LastWriteTime)
+                if (fileinfo != null && (!fileinfo.Exists || _filesize == fileinfo.Length && _filedate == fileinfo.LastWriteTime))
                 {
                     return;
                 }
@@ -1416,10 +1417,10 @@ namespace WpfLibrary.Models
                 double sumSquare = 0.0f;
                 long sampleSilenceCount = 0;
 
-                // Fresh lists are allocated, so readers on the UI thread holding the old lists are
-                // not mutated while the worker appends.
-                model._valuesLeft = new List<MaxMinValue>();
-                model._valuesRight = new List<MaxMinValue>();
+                // Fresh lists are filled here and handed to the model only when decoding ends, so
+                // readers on the UI thread never index a list that the worker is appending to.
+                List<MaxMinValue> valuesLeft = new List<MaxMinValue>();
+                List<MaxMinValue> valuesRight = new List<MaxMinValue>();
 
                 if (model._channelCount == 2)
                 {
@@ -1507,11 +1508,15 @@ namespace WpfLibrary.Models
                             tmpMinRight = -1.0f;
                         }
 
-                        model._valuesLeft.Add(new MaxMinValue(tmpMax, tmpMin));
-                        model._valuesRight.Add(new MaxMinValue(tmpMaxRight, tmpMinRight));
+                        valuesLeft.Add(new MaxMinValue(tmpMax, tmpMin));
+                        valuesRight.Add(new MaxMinValue(tmpMaxRight, tmpMinRight));
 
-                        ((BackgroundWorker)sender).ReportProgress((int)((double)model._valuesLeft.Count / WaveConfig.WaveWidth * 100), model);
+                        ((BackgroundWorker)sender).ReportProgress((int)((double)valuesLeft.Count / WaveConfig.WaveWidth * 100), model);
                     }
+                    // Readers size their loops by the left list, so the right one is handed over
+                    // first.
+                    model._valuesRight = valuesRight;
+                    model._valuesLeft = valuesLeft;
 
                     float maxAmplitude = 0.0f;
                     for (int i = 0; i < model._valuesLeft.Count; i++)
@@ -1597,10 +1602,12 @@ namespace WpfLibrary.Models
                             tmpMin = -1.0f;
                         }
 
-                        model._valuesLeft.Add(new MaxMinValue(tmpMax, tmpMin));
+                        valuesLeft.Add(new MaxMinValue(tmpMax, tmpMin));
 
-                        ((BackgroundWorker)sender).ReportProgress((int)((double)model._valuesLeft.Count / WaveConfig.WaveWidth * 100), model);
+                        ((BackgroundWorker)sender).ReportProgress((int)((double)valuesLeft.Count / WaveConfig.WaveWidth * 100), model);
                     }
+                    model._valuesRight = valuesRight;
+                    model._valuesLeft = valuesLeft;
 
                     float maxAmplitude = 0.0f;
                     for (int i = 0; i < model._valuesLeft.Count; i++)
