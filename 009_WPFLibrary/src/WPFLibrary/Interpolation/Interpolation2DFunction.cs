@@ -333,9 +333,10 @@ namespace WPFLibrary.Interpolation
 									}
 
 									// Finds the segment where validScale[k] <= target <
-									// validScale[k+1]. If none matches, the k == last check above
-									// falls back to the last two points and extrapolates.
-									if ((transmissionPercentage >= validScale[k]) && (transmissionPercentage < validScale[k + 1]))
+									// validScale[k+1]. A target below the first point extrapolates
+									// from the first two points; past the data, the k == last check
+									// above falls back to the last two points and extrapolates.
+									if ((k == 0 && transmissionPercentage < validScale[0]) || ((transmissionPercentage >= validScale[k]) && (transmissionPercentage < validScale[k + 1])))
 									{
 										first = k;
 										last = k + 1;
