@@ -539,8 +539,8 @@ namespace STM32FX
             // "Lock" the bootloader again to disable writing to flash memeory
             try
             {
-                // Flash writes are locked again only after every line, including the End of File
-                // record, has been accepted.
+                // Flash writes are locked again here once every line, including the End of File
+                // record, has been accepted; a failed run locks them in Abandon.
                 serial.Transfer(BTL_LOCK_CMD, out sReceived, out opTime);
                 serial.Disconnect();
                 fileStream.Close();
